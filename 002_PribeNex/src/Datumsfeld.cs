@@ -345,7 +345,7 @@ namespace PribeNex
 
         // Helligkeit umkehren (auf 0,15 bis 0,9 gestaucht), Sättigung leicht dämpfen,
         // Farbton bleibt
-        private static Color Dunkelpunkt(Color farbe)
+        internal static Color Dunkelpunkt(Color farbe)
         {
             float helligkeit = farbe.GetBrightness();
             float ziel = 0.9f - helligkeit * 0.75f;

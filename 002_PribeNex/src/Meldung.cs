@@ -439,7 +439,7 @@ namespace PribeNex
                     Font = Font
                 };
                 Knopfstil.Anwenden(k, liste[i].Item3,
-                    i == standard ? Knopfart.Hauptdialog : Knopfart.Weg, sonder);
+                    i == standard ? Knopfart.Haupt : Knopfart.Neben, sonder);
                 k.Width = Math.Max(S(110), Knopfstil.NoetigeBreite(k));
                 erzeugt.Add(k);
             }

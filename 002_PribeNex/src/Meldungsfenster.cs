@@ -47,6 +47,7 @@ namespace PribeNex
         RegistrierungErfolgreich,
         RegistrierungFehlgeschlagen,
         ProduktUnbekannt,
-        Kommunikationsfehler
+        Kommunikationsfehler,
+        LizenzUngueltig
     }
 }

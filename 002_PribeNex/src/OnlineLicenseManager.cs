@@ -204,7 +204,7 @@ namespace PribeNex
                     Email = result["email"]?.ToString(),
                     ProduktName = result["produkt_id"]?.ToString(),
                     GueltigBis = DateTime.TryParse(result["gueltig_bis"]?.ToString(), out var datum) ? datum : (DateTime?)null,
-                    DialogModus = gueltig ? (istTest ? LizenzDialogModus.Erinnerung : LizenzDialogModus.StilleErinnerung) : LizenzDialogModus.LizenzUngueltig
+                    DialogModus = gueltig ? (istTest ? LizenzDialogModus.LizenzGueltigTestversion : LizenzDialogModus.LizenzGueltigVollversion) : LizenzDialogModus.LizenzUngueltig
                 };
             }
             catch (Exception ex)
