@@ -82,7 +82,12 @@ namespace SqlServerErsatz
                 {
                     var variablen = new Dictionary<string, Variable>(StringComparer.OrdinalIgnoreCase);
                     foreach (SqlParameter p in parameter)
-                        variablen[SqlParameterCollection.Name(p.ParameterName)] = new Variable(null, p.Direction == ParameterDirection.Output ? null : p.Wert());
+                    {
+                        string name = SqlParameterCollection.Name(p.ParameterName);
+                        if (variablen.ContainsKey(name))
+                            throw new SqlException(134, "The variable name '" + name + "' has already been declared. Variable names must be unique within a query batch or stored procedure.");
+                        variablen[name] = new Variable(null, p.Direction == ParameterDirection.Output ? null : p.Wert());
+                    }
                     new Lauf(sitzung, TSql.Zerlegen(CommandText), variablen).Alles();
                     foreach (SqlParameter p in parameter.Cast<SqlParameter>().Where(p => p.Direction != ParameterDirection.Input))
                         p.Value = variablen[SqlParameterCollection.Name(p.ParameterName)].Wert ?? DBNull.Value;
