@@ -29,7 +29,7 @@ public static class AutostartManager
     {
         try
         {
-            var path = Environment.ProcessPath;
+            var path = System.Windows.Forms.Application.ExecutablePath;
             // Returns an empty string, never null, when the path is unknown; SetEnabled checks for
             // that.
             return string.IsNullOrWhiteSpace(path) ? string.Empty : path;

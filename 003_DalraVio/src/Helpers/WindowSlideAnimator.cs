@@ -179,7 +179,7 @@ public sealed class WindowSlideAnimator : IDisposable
         // Progress is measured from the wall clock, not by counting ticks, so a late or dropped
         // tick never stretches the slide. t is clamped to 0..1, so a long stall lands exactly on
         // the target.
-        double t = Math.Clamp(elapsed.TotalMilliseconds / Duration.TotalMilliseconds, 0, 1);
+        double t = Math.Min(Math.Max(elapsed.TotalMilliseconds / Duration.TotalMilliseconds, 0), 1);
         // Cubic ease-out: feels responsive without overshooting the dock.
         double eased = 1 - Math.Pow(1 - t, 3);
 

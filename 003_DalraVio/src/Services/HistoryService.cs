@@ -75,7 +75,7 @@ public class HistoryService
             var history = GetHistory();
             // Returns the last count lines in file order, oldest first; fewer lines than count
             // returns all of them.
-            return history.TakeLast(count).ToList();
+            return history.Skip(Math.Max(0, history.Count - count)).ToList();
         }
         catch (Exception ex)
         {

@@ -68,11 +68,11 @@ public class LauncherService
             return quotedPath;
         }
 
-        if (argumentTemplate.Contains("{path}", StringComparison.OrdinalIgnoreCase))
+        if (argumentTemplate.IndexOf("{path}", StringComparison.OrdinalIgnoreCase) >= 0)
         {
             // Inside a template the path is inserted unquoted, so the template must add quotes
             // itself; e.g. "-p \"{path}\"".
-            return argumentTemplate.Replace("{path}", folderPath, StringComparison.OrdinalIgnoreCase);
+            return System.Text.RegularExpressions.Regex.Replace(argumentTemplate, @"\{path\}", _ => folderPath, System.Text.RegularExpressions.RegexOptions.IgnoreCase);
         }
 
         // Without a {path} placeholder, the quoted path is appended after the template arguments.

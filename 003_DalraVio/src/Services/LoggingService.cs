@@ -87,7 +87,7 @@ public class LoggingService
             var lines = File.ReadAllLines(todayLogFile);
             // Only today's file is read; just after midnight this returns few or no lines even if
             // yesterday's file is full.
-            return lines.TakeLast(count).ToList();
+            return lines.Skip(Math.Max(0, lines.Length - count)).ToList();
         }
         catch (Exception ex)
         {

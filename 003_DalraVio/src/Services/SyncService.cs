@@ -117,7 +117,7 @@ public class SyncService
                 continue;
             }
 
-            var relativ = Path.GetRelativePath(localVaultPath, datei);
+            var relativ = datei.Substring(localVaultPath.Length).TrimStart('\\', '/');
             var gegenstueck = Path.Combine(networkVaultPath, relativ);
 
             if (File.Exists(gegenstueck))
@@ -323,7 +323,7 @@ public class SyncService
             {
                 try
                 {
-                    var relativePath = Path.GetRelativePath(localVaultPath, file);
+                    var relativePath = file.Substring(localVaultPath.Length).TrimStart('\\', '/');
                     var destFile = Path.Combine(networkVaultPath, relativePath);
                     var destDir = Path.GetDirectoryName(destFile);
 
