@@ -250,6 +250,10 @@ namespace AlvaVex
             this.MouseDown += CodeFragmentControl_MouseDown;
             this.MouseMove += CodeFragmentControl_MouseMove;
             this.MouseUp += CodeFragmentControl_MouseUp;
+            // Der Titel füllt die Kachel: auch von ihm aus lässt sie sich ziehen.
+            titleLabel.MouseDown += CodeFragmentControl_MouseDown;
+            titleLabel.MouseMove += CodeFragmentControl_MouseMove;
+            titleLabel.MouseUp += CodeFragmentControl_MouseUp;
 
             // Rechtsklick – die eigene Farbe der Kachel wählen.
             var farbenMenue = new ContextMenuStrip();

@@ -308,9 +308,9 @@ namespace AlvaVex
                     html.AppendLine("                        <div style=\"grid-column: 1 / -1;\">");
                     html.AppendLine("                            <span class=\"meta-label\">Tags:</span>");
                     html.AppendLine("                            <div class=\"tags\">");
-                    // RemoveEmptyEntries drops empty parts, for example "a,,b" yields two tags.
+                    // RemoveEmptyEntries drops empty parts, for example "a;;b" yields two tags.
                     // Entries of only spaces survive the split and become empty tags after Trim.
-                    foreach (var tag in fragment.Tags.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
+                    foreach (var tag in fragment.Tags.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries))
                     {
                         html.AppendLine($"                                <span class=\"tag\">{System.Security.SecurityElement.Escape(tag.Trim())}</span>");
                     }

@@ -85,7 +85,7 @@ namespace AlvaVex
             button.Font = GetBodyFont();
             // Knopffarben is a static readonly field declared below. Static field initializers run
             // in textual order before any static method can run, so it is already set here.
-            PribeNex.Knopfstil.Anwenden(button, symbol, PribeNex.Knopfart.Volltonig, Knopffarben);
+            PribeNex.Knopfstil.Anwenden(button, symbol, PribeNex.Knopfart.Haupt, Knopffarben);
         }
 
         /// <summary>
@@ -94,7 +94,7 @@ namespace AlvaVex
         public static void StyleButtonSecondary(Button button, string symbol = null)
         {
             button.Font = GetBodyFont();
-            PribeNex.Knopfstil.Anwenden(button, symbol, PribeNex.Knopfart.Umrandet, Knopffarben);
+            PribeNex.Knopfstil.Anwenden(button, symbol, PribeNex.Knopfart.Neben, Knopffarben);
         }
 
         /// <summary>
@@ -103,7 +103,7 @@ namespace AlvaVex
         public static void StyleButtonDanger(Button button, string symbol = null)
         {
             button.Font = GetBodyFont();
-            PribeNex.Knopfstil.Anwenden(button, symbol, PribeNex.Knopfart.Gefaehrlich, Knopffarben);
+            PribeNex.Knopfstil.Anwenden(button, symbol, PribeNex.Knopfart.Gefahr, Knopffarben);
         }
 
         /// <summary>
@@ -114,7 +114,7 @@ namespace AlvaVex
             button.Font = GetBodyFont();
             // Shares the outlined style with the secondary button. Only the method name tells the
             // two apart.
-            PribeNex.Knopfstil.Anwenden(button, symbol, PribeNex.Knopfart.Umrandet, Knopffarben);
+            PribeNex.Knopfstil.Anwenden(button, symbol, PribeNex.Knopfart.Neben, Knopffarben);
         }
 
         /// <summary>

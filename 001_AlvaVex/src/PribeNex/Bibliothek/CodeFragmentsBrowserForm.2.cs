@@ -946,7 +946,7 @@ namespace PribeNex.Bibliothek
 
                         // Only the local entry is removed, with no reload; the selection is then
                         // gone, so AktualisiereListe clears the detail fields.
-                        _codeFragments.Remove(fragment);
+                        _codeFragments.RemoveAll(f => f.ID == fragment.ID);
                         AktualisiereListe();
 
                         Meldung.Zeige("Das Fragment wurde gelöscht.",
