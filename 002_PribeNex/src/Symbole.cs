@@ -109,6 +109,9 @@ namespace PribeNex
             return 0;
         }
 
+        [DllImport("libfontconfig.so.1")]
+        private static extern bool FcConfigAppFontAddFile(IntPtr konfiguration, string datei);
+
         private static bool Laden()
         {
             lock (Sperre)
@@ -149,6 +152,15 @@ namespace PribeNex
                     _sammlung = new PrivateFontCollection();
                     _sammlung.AddMemoryFont(adresse, schrift.Length);
                     _familie = _sammlung.Families[0];
+                    // Unter libgdiplus (Mono auf Linux) zeichnet eine Schrift aus dem Speicher nur
+                    // Ersatzkästchen: dort wird sie bei fontconfig angemeldet und über ihren Namen geholt.
+                    if (Environment.OSVersion.Platform == PlatformID.Unix)
+                    {
+                        string datei = Path.Combine(Path.GetTempPath(), "PribeNex-" + _familie.Name + ".ttf");
+                        File.WriteAllBytes(datei, schrift);
+                        FcConfigAppFontAddFile(IntPtr.Zero, datei);
+                        _familie = new FontFamily(_familie.Name);
+                    }
                 }
                 catch (Exception)
                 {
