@@ -39,7 +39,6 @@ public class MainForm : Form
     internal readonly System.Windows.Forms.Timer Takt = new();
     private readonly ToolTip _tipps = new();
     private bool _fuellen;
-    private bool _gezeigt;
     private bool _beenden;
 
     /// <summary>Startet das Fenster verborgen, nur mit dem Symbol im Infobereich (--tray).</summary>
@@ -140,27 +139,22 @@ public class MainForm : Form
 
     // --- Infobereich und Fenster -------------------------------------------------------------
 
-    protected override void SetVisibleCore(bool value)
-    {
-        // Beim Start im Infobereich bleibt das Fenster verborgen, bis es geöffnet wird.
-        if (StartInTray && !_gezeigt)
-        {
-            value = false;
-            if (!IsHandleCreated) CreateHandle();
-        }
-        base.SetVisibleCore(value);
-    }
-
     protected override void OnLoad(EventArgs e)
     {
         base.OnLoad(e);
         Location = WindowSlideAnimator.GetDockedLocation(this);
+        // Start im Infobereich: das Fenster lädt (erst danach laufen unter Mono die Takte),
+        // wird aber unsichtbar gleich wieder verborgen; nur das Symbol bleibt.
+        if (StartInTray)
+        {
+            Opacity = 0;
+            BeginInvoke(new Action(() => { Hide(); Opacity = 1; }));
+        }
     }
 
     /// <summary>Öffnet das Fenster aus dem Infobereich.</summary>
     internal void Zeigen()
     {
-        _gezeigt = true;
         if (!_animator.IsAnimating) _animator.SlideIn();
     }
 
@@ -239,6 +233,8 @@ public class MainForm : Form
         using var dialog = new TresorDialog(p, alt == null);
         while (dialog.ShowDialog(this) == DialogResult.OK)
         {
+            // Mono setzt das Ergebnis beim nächsten ShowDialog nicht zurück.
+            dialog.DialogResult = DialogResult.None;
             dialog.Uebernehmen();
             if (!_projects.ValidateProject(p))
             {
@@ -419,6 +415,8 @@ public class MainForm : Form
 
     internal void EinstellungenOeffnen()
     {
+        // Das Fenster wird wiederverwendet; Mono setzt sein letztes Ergebnis nicht selbst zurück.
+        _settingsForm.DialogResult = DialogResult.None;
         if (_settingsForm.ShowDialog(this) == DialogResult.OK)
         {
             Takt.Interval = Math.Max(1, Einstellungen.RefreshIntervalSeconds) * 1000;

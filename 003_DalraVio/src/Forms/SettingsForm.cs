@@ -65,13 +65,13 @@ public class SettingsForm : Form
         Feld(null, Autostart);
         Feld(null, Dunkel);
 
-        var ok = new Button { Text = Loc.T("Common_OK"), DialogResult = DialogResult.OK };
+        var ok = new Button { Text = Loc.T("Common_OK") };
         var abbrechen = new Button { Text = Loc.T("Common_Cancel"), DialogResult = DialogResult.Cancel };
         Knopfstil.Anwenden(ok, "checkmark", Knopfart.Haupt, null);
         Knopfstil.Anwenden(abbrechen, "dismiss", Knopfart.Neben, null);
         ok.Width = Knopfstil.NoetigeBreite(ok);
         abbrechen.Width = Knopfstil.NoetigeBreite(abbrechen);
-        ok.Click += (s, e) => { if (!Speichern()) DialogResult = DialogResult.None; };
+        ok.Click += (s, e) => { if (Speichern()) DialogResult = DialogResult.OK; };
         var knoepfe = new FlowLayoutPanel { AutoSize = true, Anchor = AnchorStyles.Right };
         knoepfe.Controls.AddRange(new Control[] { ok, abbrechen });
         Feld(null, knoepfe);
