@@ -109,6 +109,14 @@ namespace PribeNex
             return 0;
         }
 
+        /// <summary>Unter Mono sieht der Textsatz nur Schriften, die vor dem ersten gezeichneten Text
+        /// bei fontconfig angemeldet sind: die Symbolschrift wird daher schon beim Laden der Bibliothek geladen.</summary>
+        [System.Runtime.CompilerServices.ModuleInitializer]
+        internal static void Vorladen()
+        {
+            if (Environment.OSVersion.Platform == PlatformID.Unix) Laden();
+        }
+
         [DllImport("libfontconfig.so.1")]
         private static extern bool FcConfigAppFontAddFile(IntPtr konfiguration, string datei);
 
@@ -157,7 +165,7 @@ namespace PribeNex
                     if (Environment.OSVersion.Platform == PlatformID.Unix)
                     {
                         string datei = Path.Combine(Path.GetTempPath(), "PribeNex-" + _familie.Name + ".ttf");
-                        File.WriteAllBytes(datei, schrift);
+                        if (!File.Exists(datei) || new FileInfo(datei).Length != schrift.Length) File.WriteAllBytes(datei, schrift);
                         FcConfigAppFontAddFile(IntPtr.Zero, datei);
                         _familie = new FontFamily(_familie.Name);
                     }
@@ -172,4 +180,10 @@ namespace PribeNex
             }
         }
     }
+}
+
+namespace System.Runtime.CompilerServices
+{
+    /// <summary>Kennzeichnet den Modulinitialisierer; .NET Framework 4.8 bringt dieses Attribut nicht mit.</summary>
+    internal sealed class ModuleInitializerAttribute : Attribute { }
 }
