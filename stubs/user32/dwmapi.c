@@ -1,6 +1,6 @@
 /*
- * Stand-in for the Windows API function that PribeNex imports from "dwmapi.dll"
- * (Farbschema.Titelleiste: dark title bar). Mono on Linux has no dwmapi; built into
- * libdwmapi.so next to each program and test assembly. It does nothing and returns 0 (S_OK).
+ * Stand-in für die Windows-API-Funktion, die PribeNex aus "dwmapi.dll" holt
+ * (Farbschema.Titelleiste: dunkle Titelleiste). Mono unter Linux hat kein dwmapi; gebaut als
+ * libdwmapi.so neben jedes Programm und jede Testassembly. Sie tut nichts und gibt 0 (S_OK) zurück.
  */
 int DwmSetWindowAttribute(void) { return 0; }

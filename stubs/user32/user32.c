@@ -1,7 +1,7 @@
 /*
- * Stand-in for the Windows API functions that PribeNex, AlvaVex and DalraVio import from
- * "user32.dll". Mono on Linux has no user32; built into libuser32.so next to each program
- * and test assembly. Every function does nothing and returns 0.
+ * Stand-in für die Windows-API-Funktionen, die PribeNex, AlvaVex und DalraVio aus "user32.dll"
+ * holen. Mono unter Linux hat kein user32; gebaut als libuser32.so neben jedes Programm und
+ * jede Testassembly. Jede Funktion tut nichts und gibt 0 zurück.
  */
 #define NICHTS(name) long name(void) { return 0; }
 
