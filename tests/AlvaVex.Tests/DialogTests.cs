@@ -112,9 +112,9 @@ namespace AlvaVex.Tests
                 });
                 try
                 {
-                    var einstellungen = typeof(CodeFragmentsBrowserForm).GetMethod("EinstellungenButton_Click",
-                        System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
-                    einstellungen.Invoke(f, new object[] { null, EventArgs.Empty });
+                    ContextMenuStrip menue = Dialog.Zahnradmenue(f);
+                    Dialog.Punkt(menue.Items, "Einstellungen …").PerformClick();
+                    menue.Close();
 
                     Assert.Equal(AppSettings.StandardAusgabeOrdner, standard);
                     Assert.Equal(neu, AppSettings.AusgabeOrdner);

@@ -22,7 +22,7 @@ namespace AlvaVex.Tests
     internal static class Dialog
     {
         public static readonly List<string> Gezeigt = new List<string>();
-        private static readonly List<Tuple<Func<Form, bool>, Action<Form>>> Erwartet = new List<Tuple<Func<Form, bool>, Action<Form>>>();
+        public static readonly List<Tuple<Func<Form, bool>, Action<Form>>> Erwartet = new List<Tuple<Func<Form, bool>, Action<Form>>>();
         private static readonly HashSet<Form> Bedient = new HashSet<Form>();
 
         static Dialog()
@@ -64,6 +64,22 @@ namespace AlvaVex.Tests
         public static T Feld<T>(object o, string name) =>
             (T)o.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(o);
 
+        /// <summary>Das Menü des Zahnrads, gefüllt wie nach einem Klick.</summary>
+        public static ContextMenuStrip Zahnradmenue(Form f)
+        {
+            Button zahnrad = Feld<Button>(f, "_zahnrad");
+            zahnrad.PerformClick();
+            var schluessel = (typeof(Control).GetField("ClickEvent", BindingFlags.Static | BindingFlags.NonPublic)
+                ?? typeof(Control).GetField("EventClick", BindingFlags.Static | BindingFlags.NonPublic)).GetValue(null);
+            var ereignisse = (System.ComponentModel.EventHandlerList)typeof(System.ComponentModel.Component)
+                .GetProperty("Events", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(zahnrad);
+            return ereignisse[schluessel].GetInvocationList().Select(d => d.Target).Where(t => t != null)
+                .SelectMany(t => t.GetType().GetFields().Select(x => x.GetValue(t))).OfType<ContextMenuStrip>().First();
+        }
+
+        public static ToolStripMenuItem Punkt(ToolStripItemCollection punkte, string text) =>
+            punkte.OfType<ToolStripMenuItem>().First(p => p.Text == text);
+
         /// <summary>Löst ein geschütztes On...-Ereignis eines Steuerelements aus, etwa OnKeyDown.</summary>
         public static void Ereignis(Control k, string name, EventArgs e) =>
             k.GetType().GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic, null, new[] { e.GetType() }, null)
@@ -85,6 +101,7 @@ namespace AlvaVex.Tests
             Registry.CurrentUser.DeleteSubKeyTree(AppSettings.RegistryPfad, false);
             if (File.Exists(Hilfedatei)) File.Delete(Hilfedatei);
             Dialog.Gezeigt.Clear();
+            Dialog.Erwartet.Clear();
             Environment.SetEnvironmentVariable("SQLSERVER_ERSATZ_ORDNER", this["sql"]);
             Environment.SetEnvironmentVariable("SQLSERVER_ERSATZ_INSTANZEN", null);
             AppSettings.AusgabeOrdner = this["html"];

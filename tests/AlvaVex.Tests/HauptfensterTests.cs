@@ -29,22 +29,6 @@ namespace AlvaVex.Tests
 
         private static void Klicke(Form f, string name) => Dialog.Finde<Button>(f, name).PerformClick();
 
-        /// <summary>Das Menü des Zahnrads, gefüllt wie nach einem Klick.</summary>
-        private static ContextMenuStrip Zahnradmenue(Form f)
-        {
-            Button zahnrad = Dialog.Feld<Button>(f, "_zahnrad");
-            zahnrad.PerformClick();
-            var schluessel = (typeof(Control).GetField("ClickEvent", BindingFlags.Static | BindingFlags.NonPublic)
-                ?? typeof(Control).GetField("EventClick", BindingFlags.Static | BindingFlags.NonPublic)).GetValue(null);
-            var ereignisse = (System.ComponentModel.EventHandlerList)typeof(System.ComponentModel.Component)
-                .GetProperty("Events", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(zahnrad);
-            return ereignisse[schluessel].GetInvocationList().Select(d => d.Target).Where(t => t != null)
-                .SelectMany(t => t.GetType().GetFields().Select(x => x.GetValue(t))).OfType<ContextMenuStrip>().First();
-        }
-
-        private static ToolStripMenuItem Punkt(ToolStripItemCollection punkte, string text) =>
-            punkte.OfType<ToolStripMenuItem>().First(p => p.Text == text);
-
         [Fact]
         public void Liste_ist_nach_Titel_sortiert_und_zeigt_Details_der_Auswahl()
         {
@@ -92,10 +76,11 @@ namespace AlvaVex.Tests
         [InlineData("system.io", true)]
         [InlineData("c#", true)]
         [InlineData("stream", true)]
-        [InlineData("Beschreibung", false)]
-        public void Suche_trifft_Teile_von_Titel_Code_Kategorie_und_Tags_ohne_Gross_und_Klein(string suche, bool passt)
+        [InlineData("ZEILENWEISE", true)]
+        [InlineData("gibt es nirgends", false)]
+        public void Suche_trifft_Teile_von_Titel_Beschreibung_Code_Kategorie_und_Tags_ohne_Gross_und_Klein(string suche, bool passt)
         {
-            var fragment = new CodeFragment { Title = "Datei lesen", Code = "using System.IO;", Category = "C#", Tags = "IO;Stream" };
+            var fragment = new CodeFragment { Title = "Datei lesen", Description = "Liest zeilenweise", Code = "using System.IO;", Category = "C#", Tags = "IO;Stream" };
             MethodInfo passtMethode = typeof(CodeFragmentsBrowserForm).GetMethod("Passt", BindingFlags.Static | BindingFlags.NonPublic);
             Assert.Equal(passt, passtMethode.Invoke(null, new object[] { fragment, suche }));
         }
@@ -168,7 +153,7 @@ namespace AlvaVex.Tests
                 Klicke(f, "RefreshHtmlButton");
                 Waehle(f, "Willkommen bei AlvaVex");
                 Dialog.Antworte(ja ? DialogResult.Yes : DialogResult.No);
-                Dialog.Antworte(DialogResult.OK);
+                if (ja) Dialog.Antworte(DialogResult.OK);
                 Klicke(f, "DeleteCodeFragmentButton");
 
                 Assert.Contains("HTML wurde erfolgreich aktualisiert!", Dialog.Gezeigt[0]);
@@ -219,15 +204,15 @@ namespace AlvaVex.Tests
                 Farbschema.Aktivieren(AppSettings.Dunkel);
                 try
                 {
-                    ContextMenuStrip menue = Zahnradmenue(f);
-                    Punkt(Punkt(menue.Items, "Schriftgröße 100 %").DropDownItems, "130 %").PerformClick();
+                    ContextMenuStrip menue = Dialog.Zahnradmenue(f);
+                    Dialog.Punkt(Dialog.Punkt(menue.Items, "Schriftgröße 100 %").DropDownItems, "130 %").PerformClick();
                     Assert.Equal(1.3f, LesehilfeFenster.Faktor(f), 2);
 
-                    Punkt(menue.Items, "Dunkel").PerformClick();
+                    Dialog.Punkt(menue.Items, "Dunkel").PerformClick();
                     Assert.True(Farbschema.Dunkel);
                     Assert.NotEqual(DesignSystem.BG_LIGHT.ToArgb(), f.BackColor.ToArgb());
 
-                    Punkt(menue.Items, "Hilfe").PerformClick();
+                    Dialog.Punkt(menue.Items, "Hilfe").PerformClick();
                     Assert.Contains("<h1>AlvaVex</h1>", File.ReadAllText(Umgebung.Hilfedatei));
                     menue.Close();
                 }

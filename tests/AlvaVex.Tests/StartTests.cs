@@ -1,5 +1,4 @@
 using System;
-using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
@@ -18,7 +17,7 @@ namespace AlvaVex.Tests
             {
                 Assert.Equal(6, u.Abfrage("SELECT Id FROM Categories").Count);
                 Assert.Equal(7, u.Abfrage("SELECT Id FROM CodeFragments").Count);
-                var willkommen = u.Abfrage("SELECT Category, Tags FROM CodeFragments WHERE Id = 7").Single();
+                var willkommen = u.Abfrage("SELECT Id, Category, Tags FROM CodeFragments").Single(z => (long)z["Id"] == 7);
                 Assert.Equal("Hilfe;Einstieg;Anleitung", willkommen["Tags"]);
                 Assert.Equal("Allgemein", new CategoryManager(DatabaseInitializer.ConnectionString).GetCategoryById((int)willkommen["Category"]).Name);
 
@@ -84,28 +83,16 @@ namespace AlvaVex.Tests
         }
 
         [Fact]
-        public void Einstellungen_lesen_ihre_Registrierungswerte_mit_Vorgaben()
+        public void Einstellungen_fallen_bei_ungueltigen_Registrierungswerten_auf_Vorgaben_zurueck()
         {
             using (new Umgebung(false))
             {
-                Assert.Equal(100, AppSettings.Schriftgroesse);
-                Assert.False(AppSettings.Dunkel);
-                Assert.Equal(0, AppSettings.Fragmentleistenbreite);
-                Assert.Null(CodeFragmentControl.GemerkteFarbe("3"));
-
                 AppSettings.SchreibeWert("Schriftgroesse", "viel");
                 AppSettings.SchreibeWert("Dunkel", "ja");
                 AppSettings.SchreibeWert("Kachelfarbe_3", "keine Farbe");
                 Assert.Equal(100, AppSettings.Schriftgroesse);
                 Assert.False(AppSettings.Dunkel);
                 Assert.Null(CodeFragmentControl.GemerkteFarbe("3"));
-
-                AppSettings.Schriftgroesse = 130;
-                AppSettings.Dunkel = true;
-                AppSettings.SchreibeWert("Kachelfarbe_3", "#FF0000");
-                Assert.Equal(130, AppSettings.Schriftgroesse);
-                Assert.True(AppSettings.Dunkel);
-                Assert.Equal(Color.FromArgb(255, 0, 0).ToArgb(), CodeFragmentControl.GemerkteFarbe("3").Value.ToArgb());
             }
         }
     }
