@@ -22,10 +22,6 @@ namespace PribeNex
 
         private static readonly ConditionalWeakTable<Button, Gestaltung> Gestaltet = new ConditionalWeakTable<Button, Gestaltung>();
 
-        /// <summary>Grün für <see cref="Knopfart.Erfolg"/>, die Paletten kennen keinen Erfolgston.</summary>
-        private static readonly Color Erfolg = Color.FromArgb(16, 124, 16);
-        private static readonly Color ErfolgDunkel = Color.FromArgb(11, 94, 11);
-
         /// <summary>Gestaltet einen Knopf.</summary>
         /// <param name="symbol">Name des Symbols oder null für einen Knopf ohne Symbol.</param>
         /// <param name="farben">Die Palette oder null für die Vorgabe.</param>
@@ -68,11 +64,6 @@ namespace PribeNex
                 case Knopfart.Gefahr:
                     flaeche = linie = f.Gefahr;
                     hover = gedrueckt = f.GefahrDunkel;
-                    schrift = Color.White;
-                    break;
-                case Knopfart.Erfolg:
-                    flaeche = linie = Erfolg;
-                    hover = gedrueckt = ErfolgDunkel;
                     schrift = Color.White;
                     break;
                 default:

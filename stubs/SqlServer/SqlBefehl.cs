@@ -69,14 +69,13 @@ namespace SqlServerErsatz
                 if (CommandType == CommandType.StoredProcedure)
                 {
                     // Ausgabeparameter bekommen ihren Wert, sobald die Prozedur fertig ist.
-                    var argumente = parameter.Cast<SqlParameter>().Where(p => p.Direction != ParameterDirection.ReturnValue).Select(p => new Argument
+                    var argumente = parameter.Cast<SqlParameter>().Select(p => new Argument
                     {
                         Name = SqlParameterCollection.Name(p.ParameterName),
                         Wert = p.Direction == ParameterDirection.Output ? null : p.Wert(),
                         Zurueck = p.Direction == ParameterDirection.Input ? null : (Action<object>)(w => p.Value = w ?? DBNull.Value)
                     }).ToList();
                     new Lauf(sitzung, new List<Token>(), null).Prozedur(CommandText, argumente);
-                    foreach (SqlParameter p in parameter.Cast<SqlParameter>().Where(p => p.Direction == ParameterDirection.ReturnValue)) p.Value = 0;
                 }
                 else
                 {

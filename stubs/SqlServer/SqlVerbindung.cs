@@ -22,11 +22,7 @@ namespace SqlServerErsatz
         /// <summary>Liefert den Ordner der Instanz, die die Datenquelle nennt, oder scheitert wie ein unerreichbarer Server.</summary>
         internal static string Ordner(string datenquelle)
         {
-            string quelle = (datenquelle ?? "").Trim();
-            if (quelle.StartsWith("tcp:", StringComparison.OrdinalIgnoreCase) || quelle.StartsWith("np:", StringComparison.OrdinalIgnoreCase))
-                quelle = quelle.Substring(quelle.IndexOf(':') + 1);
-            if (quelle.Contains(',')) quelle = quelle.Substring(0, quelle.IndexOf(','));
-            string[] teile = quelle.Split('\\');
+            string[] teile = (datenquelle ?? "").Trim().Split('\\');
             string rechner = teile[0].Trim(), instanz = teile.Length > 1 ? teile[1].Trim() : "MSSQLSERVER";
 
             string[] lokal = { ".", "(local)", "localhost", "127.0.0.1", Environment.MachineName };
@@ -71,8 +67,6 @@ namespace SqlServerErsatz
         internal SqliteConnection Sqlite;
         internal string Ordner;
         internal SqlTransaction Transaktion;
-
-        public SqlConnection() { }
 
         public SqlConnection(string connectionString)
         {
@@ -203,26 +197,7 @@ namespace SqlServerErsatz
             set { this["Connect Timeout"] = value; }
         }
 
-        /// <summary>Gleichbedeutende Schlüssel werden auf den Namen gebracht, den SqlClient schreibt.</summary>
-        public override object this[string keyword]
-        {
-            get { return base[Schluessel(keyword)]; }
-            set { base[Schluessel(keyword)] = value; }
-        }
-
         private string Lies(string schluessel) => TryGetValue(schluessel, out object wert) ? Convert.ToString(wert) : "";
-
-        private static string Schluessel(string name)
-        {
-            switch (name.Trim().ToLowerInvariant())
-            {
-                case "server": case "address": case "addr": case "network address": return "Data Source";
-                case "database": return "Initial Catalog";
-                case "trusted_connection": return "Integrated Security";
-                case "connection timeout": case "timeout": return "Connect Timeout";
-                default: return name;
-            }
-        }
     }
 
     [Serializable]
@@ -234,16 +209,10 @@ namespace SqlServerErsatz
         }
 
         public SqlError[] Errors { get; }
-        public int Number => Errors[0].Number;
 
-        /// <summary>Fehler von SQLite mit der Nummer, die SQL Server für dieselbe Lage meldet.</summary>
-        internal static SqlException Aus(SqliteException fehler)
-        {
-            string text = fehler.Message.Substring(fehler.Message.IndexOf('\n') + 1).Trim();
-            int nummer = text.Contains("no such table") ? 208 : text.Contains("no such column") ? 207
-                : text.Contains("already exists") ? 2714 : text.Contains("UNIQUE") ? 2627 : text.Contains("NOT NULL") ? 515 : 102;
-            return new SqlException(nummer, text);
-        }
+        /// <summary>Fehler von SQLite mit seinem Text; eine eigene SQL-Server-Nummer liest kein Aufrufer.</summary>
+        internal static SqlException Aus(SqliteException fehler) =>
+            new SqlException(0, fehler.Message.Substring(fehler.Message.IndexOf('\n') + 1).Trim());
     }
 
     [Serializable]

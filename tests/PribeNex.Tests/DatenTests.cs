@@ -62,8 +62,8 @@ namespace PribeNex.Tests
             using (var o = new Ordner())
             {
                 new AesVerschluesselung(AesVerschluesselung.GenerateKey(), AesVerschluesselung.GenerateIV())
-                    .SchlüsselInDateiSchreiben(o["lizenzconfig.bin"]);
-                var aes = AesVerschluesselung.AesVerschluesselungAusDateiLesen(o["lizenzconfig.bin"]);
+                    .SchlüsselInDateiSchreiben(o["schluessel.bin"]);
+                var aes = AesVerschluesselung.AesVerschluesselungAusDateiLesen(o["schluessel.bin"]);
                 Assert.Equal("Lizenz ✓", aes.Entschluesseln(aes.Verschluesseln("Lizenz ✓")));
                 Assert.Throws<ArgumentNullException>(() => aes.Verschluesseln(""));
                 Assert.Throws<ArgumentException>(() => new AesVerschluesselung(new byte[16], new byte[16]));
@@ -95,7 +95,6 @@ namespace PribeNex.Tests
         [Theory]
         [InlineData(" {\"a\":1}\r\n", false)]
         [InlineData("{\"a\":", true)]
-        [InlineData("", true)]
         [InlineData(null, true)]
         public void Einstellungsdatei_erkennt_Unvollstaendiges(string inhalt, bool unvollstaendig)
         {

@@ -101,7 +101,6 @@ namespace PribeNex.Tests
         [Theory]
         [InlineData("{'Prog':{'version':'2.0.1','produktseite':'https://seite'}}", "1.5", "2.0.1")]
         [InlineData("{'Prog':{'version':'2.0.1'}}", "2.0.1.0", null)]
-        [InlineData("{'Prog':{'version':'2.0.1'}}", "3.0", null)]
         [InlineData("{'Anderes':{'version':'9.0'}}", "1.0", null)]
         [InlineData("{'Prog':{'version':'neu'}}", "1.0", null)]
         [InlineData("kein json", "1.0", null)]

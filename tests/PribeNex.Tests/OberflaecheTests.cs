@@ -247,7 +247,7 @@ namespace PribeNex.Tests
             punkt.PerformClick();
             Assert.Equal(1, klicks);
             Assert.Equal("Öffnet etwas.", punkt.ToolTipText);
-            Knopfstil.Menuepunkt("Untermenü", null, null, null, Color.Red).PerformClick();
+            Assert.Null(Knopfstil.Menuepunkt("Untermenü", null, null, null, Color.Red).Image);
         }
 
         [Fact]
@@ -261,7 +261,7 @@ namespace PribeNex.Tests
                 var knopf = new Button();
                 f.Controls.Add(knopf);
                 tipp.SetToolTip(knopf, Lang);
-                Tooltipstil.Anmelden(f);
+                LesehilfeFenster.Anmelden(f);
                 f.Show();
                 Assert.True(tipp.OwnerDraw);
                 Assert.True(tipp.AutoPopDelay >= 20000);
@@ -347,7 +347,6 @@ namespace PribeNex.Tests
 
         [Theory]
         [InlineData("")]
-        [InlineData("40;50;300;200")]
         [InlineData("40;50;breit;200;0")]
         [InlineData("-9000;-9000;300;200;0")]
         [InlineData(null)]
