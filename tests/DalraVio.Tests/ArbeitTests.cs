@@ -18,6 +18,7 @@ public class ArbeitTests
     [Fact]
     public void Oeffnen_sperrt_holt_den_Tresor_merkt_die_Version_und_oeffnet_den_Explorer()
     {
+        using var a = new Antworter();
         using var u = new Umgebung();
         u.Datei(Path.Combine(u.Netz, "sub", "b.txt"), "B");
         u.Tresor();
@@ -27,6 +28,9 @@ public class ArbeitTests
         Assert.Equal("0", File.ReadAllText(Path.Combine(u.Lokal, ".sync_version")));
         Assert.Equal(u.Lokal, Umgebung.Warte(u.Explorerprotokoll));
         Assert.Contains("Tresor Erster ausgecheckt, Version 0.", u.Protokoll);
+        u.Fenster.Auschecken();   // eigene Sperre bleibt, nichts Neues zu holen (robocopy endet mit 0)
+        Assert.Equal(0, a.Meldungen);
+        Assert.Equal(2, Regex.Matches(u.Protokoll, "Tresor Erster ausgecheckt, Version 0\\.").Count);
     }
 
     [Theory]
@@ -161,8 +165,7 @@ public class ArbeitTests
     [Theory]
     [InlineData("tresor")]
     [InlineData("vorgabe")]
-    [InlineData("keiner")]
-    public void Oeffnen_startet_den_Startbefehl_sonst_den_Explorer(string art)
+    public void Oeffnen_startet_den_Startbefehl_statt_des_Explorers(string art)
     {
         using var u = new Umgebung();
         string spur = Path.Combine(u.Wurzel, "gestartet.txt");
@@ -177,9 +180,8 @@ public class ArbeitTests
         u.Datei(Path.Combine(u.Netz, "a.txt"));
         u.Tresor(befehl: art == "tresor" ? befehl : null);
         u.Fenster.Auschecken();
-        string erwartet = art == "keiner" ? u.Explorerprotokoll : spur;
-        Assert.Equal(u.Lokal, Umgebung.Warte(erwartet));
-        Assert.Equal(art != "keiner", !File.Exists(u.Explorerprotokoll));
+        Assert.Equal(u.Lokal, Umgebung.Warte(spur));
+        Assert.False(File.Exists(u.Explorerprotokoll));
     }
 
     [Fact]

@@ -6,8 +6,6 @@ using DalraVio.Models;
 using DalraVio.Services;
 using PribeNex;
 
-[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("DalraVio.Tests")]
-
 namespace DalraVio.Forms;
 
 /// <summary>
@@ -69,7 +67,7 @@ public class MainForm : Form
         MaximizeBox = false;
 
         var neu = Knopf("Main_Btn_New", "add", Knopfart.Neben, (s, e) => TresorBearbeiten(null));
-        var bearbeiten = Knopf("Main_Btn_Edit", "edit", Knopfart.Neben, (s, e) => TresorBearbeiten(_projects.GetCurrentProject()));
+        var bearbeiten = Knopf("Main_Btn_Edit", "edit", Knopfart.Neben, (s, e) => { if (_projects.GetCurrentProject() is { } p) TresorBearbeiten(p); });
         var loeschen = Knopf("Main_Btn_Delete", "delete", Knopfart.Gefahr, (s, e) => TresorLoeschen());
         var oeffnen = Knopf("Main_Btn_Open", "folder_open", Knopfart.Haupt, (s, e) => Auschecken());
         var einchecken = Knopf("Main_Btn_CheckIn", "arrow_upload", Knopfart.Haupt, (s, e) => Einchecken());
@@ -105,6 +103,7 @@ public class MainForm : Form
         Tray.ContextMenuStrip.Items.Add(Loc.T("Main_Tray_Show"), null, (s, e) => Zeigen());
         Tray.ContextMenuStrip.Items.Add(Loc.T("Main_Tray_Exit"), null, (s, e) => Beenden());
         Farbschema.Anwenden(Tray.ContextMenuStrip);
+        Farbschema.Geaendert += MenueFaerben;
         Tray.DoubleClick += (s, e) => Zeigen();
         Tray.Visible = true;
 
@@ -181,6 +180,7 @@ public class MainForm : Form
     {
         if (disposing)
         {
+            Farbschema.Geaendert -= MenueFaerben;
             Takt.Dispose();
             Tray.Dispose();
             _animator.Dispose();
@@ -188,6 +188,9 @@ public class MainForm : Form
         }
         base.Dispose(disposing);
     }
+
+    /// <summary>Färbt das Menü im Infobereich nach einem Wechsel hell/dunkel neu.</summary>
+    private void MenueFaerben(object? sender, EventArgs e) => Farbschema.Anwenden(Tray.ContextMenuStrip);
 
     // --- Tresore --------------------------------------------------------------------------------
 
@@ -391,6 +394,11 @@ public class MainForm : Form
             return;
         }
         int version = _version.IncrementVersion();
+        if (version < 0)
+        {
+            Melde(Loc.T("Main_Msg_VersionFailed", p.NetworkVault), MessageBoxIcon.Error);
+            return;
+        }
         _history.RecordSync(benutzer, rechner, version);
         _lock.UnlockQuietly(benutzer, rechner);
         Protokolliere(Loc.T("Main_Log_CheckedIn", p.Name, version));

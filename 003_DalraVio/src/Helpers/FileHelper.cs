@@ -19,7 +19,7 @@ public class FileHelper
     /// <summary>Hängt eine Zeile an die Datei an; eine fehlende Datei entsteht dabei.</summary>
     public void AppendTextLine(string path, string line)
     {
-        File.AppendAllText(path, line + Environment.NewLine, Encoding.UTF8);
+        File.AppendAllText(path, line + Environment.NewLine, new UTF8Encoding(false));
     }
 
     /// <summary>Alle Zeilen der Datei; eine fehlende Datei ergibt eine leere Liste.</summary>
