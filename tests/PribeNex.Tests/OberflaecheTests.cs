@@ -225,6 +225,33 @@ namespace PribeNex.Tests
         }
 
         [Fact]
+        public void Farbschema_faerbt_nach_den_Load_Handlern_und_laesst_zweimal_Ausgenommenes_in_seiner_Farbe()
+        {
+            Farbschema.Aktivieren(true);
+            try
+            {
+                using (var f = new Form())
+                {
+                    var kopf = new Panel();
+                    var liste = new ListBox();
+                    f.Controls.AddRange(new Control[] { kopf, liste });
+                    Farbschema.Anmelden(f);
+                    // Wie die Fenster von AlvaVex: helle Farben im Konstruktor und noch einmal in Load.
+                    Action gestalte = () => { liste.BackColor = Grau; kopf.BackColor = Color.Navy; Farbschema.Ausnehmen(kopf); };
+                    gestalte();
+                    f.Load += (s, e) => gestalte();
+                    f.Show();
+                    Application.DoEvents();
+                    Assert.Equal(Farbschema.Dunkelfarbe(Grau).ToArgb(), liste.BackColor.ToArgb());
+                    Assert.Equal(Color.Navy.ToArgb(), kopf.BackColor.ToArgb());
+                    Farbschema.Setze(false);
+                    Assert.Equal(Color.Navy.ToArgb(), kopf.BackColor.ToArgb());
+                }
+            }
+            finally { Farbschema.Setze(false); }
+        }
+
+        [Fact]
         public void Knopfstil_gestaltet_nach_Art_und_Palette()
         {
             var haupt = new Button { Text = "Speichern" };
