@@ -4,6 +4,7 @@
 using System;
 using System.Data;
 using System.Data.Common;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using Mono.Data.Sqlite;
@@ -59,6 +60,20 @@ namespace SqlServerErsatz
                 throw new SqlException(1801, "Database '" + name + "' already exists. Choose a different database name.");
             File.Create(datei).Dispose();
         }
+    }
+
+    /// <summary>
+    /// NOCASE wie die Standardsortierung von SQL Server: deutsch und ohne Groß- und Kleinschreibung,
+    /// Ü steht also bei U und „Äpfel“ gleicht „äpfel“. Ersetzt das NOCASE von SQLite, das nur
+    /// ASCII-Buchstaben faltet und sonst Bytes vergleicht. Mono.Data.Sqlite meldet sie über ihr
+    /// Attribut bei jeder SQLite-Verbindung an.
+    /// </summary>
+    [SqliteFunction(Name = "NOCASE", FuncType = FunctionType.Collation)]
+    internal sealed class Sortierung : SqliteFunction
+    {
+        private static readonly CompareInfo Deutsch = CultureInfo.GetCultureInfo("de-DE").CompareInfo;
+
+        public override int Compare(string param1, string param2) => Deutsch.Compare(param1, param2, CompareOptions.IgnoreCase);
     }
 
     public class SqlConnection : DbConnection

@@ -37,7 +37,7 @@ namespace AlvaVex.Tests
             {
                 string[] titel = Titel(f);
                 Assert.Equal(7, titel.Length);
-                Assert.Equal(titel.OrderBy(t => t, StringComparer.OrdinalIgnoreCase), titel);
+                Assert.Equal(titel.OrderBy(t => t, StringComparer.Create(new System.Globalization.CultureInfo("de-DE"), true)), titel);
 
                 Waehle(f, "Willkommen bei AlvaVex");
                 Assert.Equal("Allgemein", Dialog.Feld<TextBox>(f, "_txtCategory").Text);

@@ -134,6 +134,15 @@ END");
         }
 
         [Fact]
+        public void Text_sortiert_und_vergleicht_Umlaute_wie_der_Server_ohne_Gross_und_Kleinschreibung()
+        {
+            foreach (string k in new[] { "zebra", "Übersicht", "Apfel" })
+                Einfuegen(k, null, false);
+            Assert.Equal(new[] { "Apfel", "Übersicht", "zebra" }, db.Abfragen("SELECT SettingKey FROM Settings ORDER BY SettingKey", r => r.GetString(0)));
+            Assert.Equal("Übersicht", db.Skalar<string>("SELECT SettingKey FROM Settings WHERE SettingKey = @k", p => p.AddWithValue("@k", "übersicht")));
+        }
+
+        [Fact]
         public void InTransaktion_rollt_bei_einem_Fehler_alles_zurueck()
         {
             Einfuegen("a", "1", true);
