@@ -190,8 +190,8 @@ namespace PribeNex
                 }
 
                 // Only "aktiv" and "test" are valid; any other status, including none, gives
-                // LizenzUngueltig. Test licences get the visible reminder, active ones the silent
-                // one.
+                // LizenzUngueltig. Test licences give LizenzGueltigTestversion, active ones
+                // LizenzGueltigVollversion; Lizenzstart accepts both with a log line and no reminder.
                 string? status = result["lizenz_status"]?.ToString();
                 bool istTest = status == "test";
                 bool gueltig = status == "aktiv" || istTest;

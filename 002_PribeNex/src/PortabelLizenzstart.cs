@@ -343,6 +343,9 @@ namespace PribeNex
 
                 foreach (var knopf in new[] { knopfFreischalten, knopfKopieren, knopfSeite, knopfCode, knopfAbbrechen })
                 {
+                    // The rows are not in the window yet, so the buttons get the dialog font before
+                    // they are measured; otherwise they would measure with the default font.
+                    knopf.Font = Font;
                     knopf.Width = Knopfstil.NoetigeBreite(knopf);
                     // All buttons share one height, two text lines plus a small scaled gap, so
                     // rows line up.

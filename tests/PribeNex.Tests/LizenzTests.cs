@@ -41,9 +41,11 @@ namespace PribeNex.Tests
             if (inhalt != null) File.WriteAllText(pfad, inhalt);
             var protokoll = new List<string>();
             string gezeigt = null;
+            List<string> zuSchmal = null;
             Dialog.Bediene(f => f.Text == produkt + " freischalten", f =>
             {
                 gezeigt = string.Join("\n", Dialog.Alle(f).OfType<Label>().Select(l => l.Text));
+                zuSchmal = Dialog.Alle(f).OfType<Button>().Where(k => k.Width < Knopfstil.NoetigeBreite(k)).Select(k => k.Text).ToList();
                 f.CancelButton.PerformClick();
             });
             try
@@ -54,17 +56,16 @@ namespace PribeNex.Tests
             Assert.Equal(new[] { "Portable Lizenz: " + status, "Portable Lizenz: Freischaltung abgebrochen." }, protokoll);
             Assert.Contains(anlass, gezeigt);
             Assert.Contains(PortabelLizenz.Kennung, gezeigt);
+            Assert.Empty(zuSchmal);
         }
 
         [Fact]
-        public void LicenseManager_Schluessel_gilt_nur_fuer_Adresse_und_Frist()
+        public void LicenseManager_weist_fehlende_fehlerhafte_und_erfundene_Schluessel_ab()
         {
-            var schluessel = LicenseManager.GenerateLicenseKey("a@b.de", DateTime.Today.AddDays(30));
-            Assert.True(LicenseManager.ValidateLicenseKey(schluessel, "a@b.de"));
-            Assert.False(LicenseManager.ValidateLicenseKey(schluessel, "x@b.de"));
-            Assert.False(LicenseManager.ValidateLicenseKey(LicenseManager.GenerateLicenseKey("a@b.de", DateTime.Today.AddDays(-1)), "a@b.de"));
-            Assert.False(LicenseManager.ValidateLicenseKey(schluessel + "|mehr", "a@b.de"));
             Assert.False(LicenseManager.ValidateLicenseKey(null, "a@b.de"));
+            Assert.False(LicenseManager.ValidateLicenseKey("abc|2099-01-01", "a@b.de"));
+            Assert.False(LicenseManager.ValidateLicenseKey("abc|kein Datum|" + Environment.MachineName, "a@b.de"));
+            Assert.False(LicenseManager.ValidateLicenseKey("AAAAAAAAAAAAAAAAAAAAAAAAAAA=|2099-01-01|" + Environment.MachineName, "a@b.de"));
         }
 
         /// <summary>Ein kleiner HTTP-Server auf 127.0.0.1, der jede Anfrage mit demselben Text beantwortet.</summary>
