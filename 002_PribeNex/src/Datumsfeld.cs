@@ -101,7 +101,7 @@ namespace PribeNex
         }
 
         // Im Dunkelmodus bekommt das Feld eine eigens erzeugte, geglättete Schriftart;
-        // im Hellmodus genügt die Schrift des Felds.
+        // im Hellmodus danach eine Kopie seiner Schrift. Freigegeben wird sie beim Ersetzen.
         private IntPtr grauschrift = IntPtr.Zero;
 
         // Monatskalender im von Windows aufgeklappten Kalenderfenster mit Theme-Farben besetzen
@@ -179,8 +179,10 @@ namespace PribeNex
             }
             else if (grauschrift != IntPtr.Zero)
             {
-                SendMessage(feld.Handle, WmSetFont, feld.Font.ToHfont(), (IntPtr)1);
+                IntPtr hell = feld.Font.ToHfont();
+                SendMessage(feld.Handle, WmSetFont, hell, (IntPtr)1);
                 SchriftFreigeben();
+                grauschrift = hell;
             }
         }
 

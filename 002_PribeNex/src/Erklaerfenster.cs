@@ -81,6 +81,8 @@ namespace PribeNex
             StartPosition = FormStartPosition.CenterParent;
             AutoScaleMode = AutoScaleMode.None;
             Font = new Font("Segoe UI", Lesehilfe.Skaliere(9.75f));
+            Font grundschrift = Font;
+            Disposed += (s, e) => grundschrift.Dispose();
             BackColor = F(Color.White);
             ForeColor = F(Color.FromArgb(27, 31, 35));
             Programmsymbol.Setzen(this);

@@ -177,6 +177,9 @@ namespace PribeNex
 
             // Überschrift: darf umbrechen, die Höhe richtet sich nach ihr
             var schriftTitel = new Font("Segoe UI Semibold", Lesehilfe.Skaliere(12f), FontStyle.Bold);
+            // Grundschrift und Überschrift gehören dem Fenster und gehen mit ihm.
+            Font grundschrift = Font;
+            Disposed += (s, e) => { grundschrift.Dispose(); schriftTitel.Dispose(); };
             // Width minus the room for the symbol on the left and the right margin. The title's
             // start point S(72) lines up with the start of the text area.
             int titelBreite = breite - S(88);   // links ist Platz für das Symbol

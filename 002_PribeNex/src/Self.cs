@@ -32,7 +32,7 @@ namespace PribeNex
 
         public static string GetFullAssemblyPath()
         {
-            return Path.Combine(AppContext.BaseDirectory, Process.GetCurrentProcess().ProcessName + ".exe");
+            return (Assembly.GetEntryAssembly() ?? Assembly.GetExecutingAssembly()).Location;
         }
 
         public static string GetAssemblyDirectoryName()

@@ -99,6 +99,13 @@ namespace PribeNex
             ursprung.Add(item);
         }
 
+        protected override void SetItem(int index, T item)
+        {
+            // Die ersetzte Zeile wird auch in ursprung ersetzt, an ihrer Stelle.
+            ursprung[ursprung.IndexOf(Items[index])] = item;
+            base.SetItem(index, item);
+        }
+
         protected override void RemoveItem(int index)
         {
             // Die Zeile wird entfernt, bevor base sie aus Items nimmt, denn danach zeigt index

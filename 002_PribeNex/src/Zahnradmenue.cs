@@ -74,10 +74,12 @@ namespace PribeNex
                 ImageScaling = ToolStripItemImageScaling.None
             };
             Anpassen();
-            // These handlers hold on to the item, so it keeps following scale and theme changes
-            // while the static events reference it.
-            Lesehilfe.Geaendert += (s, e) => Anpassen();
-            Farbschema.Geaendert += (s, e) => Anpassen();
+            // These handlers hold on to the item, so it follows scale and theme changes until it
+            // is disposed; then they are removed.
+            EventHandler anpassen = (s, e) => Anpassen();
+            Lesehilfe.Geaendert += anpassen;
+            Farbschema.Geaendert += anpassen;
+            punkt.Disposed += (s, e) => { Lesehilfe.Geaendert -= anpassen; Farbschema.Geaendert -= anpassen; };
             var menue = new ToolStripDropDownMenu { ShowItemToolTips = true };
             punkt.DropDown = menue;
             punkt.DropDownDirection = ToolStripDropDownDirection.BelowLeft;

@@ -276,6 +276,7 @@ static class Program
         var settings = settingsService.LoadSettings();
 
         // Defekte settings.json → auf die Seite ziehen statt still mit Defaults weiterzumachen.
+        Exception? ursache = null;
         if (settings == null && File.Exists(configPath))
         {
             // Example: settings.json.defekt-20240131-142305; the timestamp keeps earlier damaged
@@ -293,13 +294,14 @@ static class Program
                 // settings stay null and the throw below ends startup.
                 PribeNex.Meldung.Zeige(Loc.T("Program_Msg_SettingsDamaged", sichtbar), Loc.T("Common_Error"), MessageBoxButtons.OK, MessageBoxIcon.Warning);
             }
-            catch (Exception) { }
+            catch (Exception ex) { ursache = ex; }
         }
         
         if (settings == null)
         {
-            // Thrown inside Starte, so Main's handler reports it; no form exists yet.
-            throw new InvalidOperationException("Failed to load settings from " + configPath + ". Please configure the settings file.");
+            // Thrown inside Starte, so Main's handler reports and logs it with the cause from
+            // above; no form exists yet.
+            throw new InvalidOperationException("Failed to load settings from " + configPath + ". Please configure the settings file.", ursache);
         }
 
         // VaultStore initialisieren und laden
@@ -309,6 +311,10 @@ static class Program
             ? new VaultStore(containerBuilder.GetRequiredService<Microsoft.Extensions.Logging.ILogger<VaultStore>>())
             : new VaultStore(containerBuilder.GetRequiredService<Microsoft.Extensions.Logging.ILogger<VaultStore>>(), vaultsPath);
 
+        // Der Speicher liegt jetzt für alle Konten gemeinsam; den bisherigen des Kontos übernehmen.
+        if (string.IsNullOrWhiteSpace(vaultsPath))
+            PribeNex.Namensumzug.Datei(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
+                "DalraVio", "vaults.dat"), vaultStore.StorePath);
         vaultStore.Load();
         // BeiseitegelegteDatei is set when Load had to move a damaged store file aside; the user
         // is told where it went.

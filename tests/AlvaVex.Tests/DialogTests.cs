@@ -202,6 +202,7 @@ namespace AlvaVex.Tests
                     var kacheln = Dialog.Alle(e).OfType<CodeFragmentControl>().ToList();
                     Assert.Equal(new[] { "2", "6", "3", "4", "7", "5" }, kacheln.Select(k => k.Id));
                     Assert.Equal(0x123456, kacheln[0].CategoryColor.ToArgb() & 0xFFFFFF);
+                    Assert.Equal(System.Drawing.Color.White, Dialog.Feld<Label>(kacheln[0], "titleLabel").ForeColor);
                     Panel leiste = Dialog.Feld<Panel>(e, "_leiste");
                     Assert.Equal(250, leiste.Width);
 

@@ -41,6 +41,9 @@ public class TresorTests
         Assert.True(wieder.Load());
         Assert.Equal("Erster", wieder.GetVaults().Single().Name);
         Assert.Equal(wieder.GetVaults()[0].Id, wieder.CurrentVaultId);
+        // Ohne WSM_VAULTSTORE teilen sich alle Konten einen Speicher.
+        Assert.Equal(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "DalraVio", "vaults.dat"),
+            new VaultStore(NullLogger<VaultStore>.Instance).StorePath);
     }
 
     [Fact]

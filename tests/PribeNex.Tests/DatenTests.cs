@@ -207,10 +207,11 @@ namespace PribeNex.Tests
                 Assert.True(bindung.IsSorted);
                 bindung.ApplySort(wert, ListSortDirection.Descending);
                 Assert.Equal(new[] { "Birne", "apfel", "1.234,50 €", "10", "9", "" }, Werte(liste));
+                liste[1] = new Zeile { Wert = "Kirsche" };
                 liste.Add(new Zeile { Wert = "neu" });
                 liste.RemoveAt(0);
                 bindung.RemoveSort();
-                Assert.Equal(new[] { "10", "", "9", "1.234,50 €", "apfel", "neu" }, Werte(liste));
+                Assert.Equal(new[] { "10", "", "9", "1.234,50 €", "Kirsche", "neu" }, Werte(liste));
                 Assert.Equal(3, resets);
 
                 var daten = new SortierbareListe<Zeile>(new[] { "03.02.2015", "01.01.2013", "15.12.2014" }.Select(w => new Zeile { Wert = w }));

@@ -327,9 +327,9 @@ namespace AlvaVex
         /// </summary>
         private void ApplyDesignSystem()
         {
-            // Title font and color
+            // Title font; the title color follows the tile color for contrast
             titleLabel.Font = DesignSystem.GetSubtitleFont();
-            titleLabel.ForeColor = DesignSystem.TEXT_PRIMARY;
+            CategoryColor = BackColor;
 
             // Panel styling
             this.Padding = new Padding(8);

@@ -248,7 +248,7 @@ namespace AlvaVex
         // Einrichtung
         // ------------------------------------------------------------------
 
-        private static bool VersucheEinrichtung(string server, out string connectionString, out string rechteFehler)
+        internal static bool VersucheEinrichtung(string server, out string connectionString, out string rechteFehler)
         {
             // Both out values start as null, so every early return reports no connection. A
             // non-null rechteFehler always means a permission problem.

@@ -164,11 +164,12 @@ namespace AlvaVex
         private void BtnTesten_Click(object sender, EventArgs e)
         {
             // The connection attempt runs on the UI thread and blocks; finally restores the cursor
-            // even if it throws.
+            // even if it throws. Only OK keeps the instance, so Abbrechen leaves the stored one.
             Cursor = Cursors.WaitCursor;
             try
             {
-                if (DatabaseInitializer.VerwendeServer(_txtServer.Text))
+                if (!string.IsNullOrWhiteSpace(_txtServer.Text)
+                    && DatabaseInitializer.VersucheEinrichtung(_txtServer.Text.Trim(), out _, out _))
                 {
                     _lblStatus.ForeColor = Color.Green;
                     _lblStatus.Text = "Verbindung erfolgreich. Datenbank und Tabellen sind vorhanden.";

@@ -21,7 +21,7 @@ public class VaultStoreData
 
 /// <summary>
 /// Gemeinsamer Vault-Speicher aller Windows-Konten: ein kontenunabhängiger Pfad unter
-/// %AppData%\DalraVio\vaults.dat, verschlüsselt und fest in der Anwendung gekeyt.
+/// %ProgramData%\DalraVio\vaults.dat, verschlüsselt und fest in der Anwendung gekeyt.
 /// </summary>
 public class VaultStore
 {
@@ -40,7 +40,7 @@ public class VaultStore
 
     public VaultStore(ILogger<VaultStore> logger)
         : this(logger, Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
+            Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
             "DalraVio", "vaults.dat"))
     {
     }

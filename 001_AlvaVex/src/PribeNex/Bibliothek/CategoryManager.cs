@@ -47,9 +47,9 @@ namespace PribeNex.Bibliothek
             }
             catch (Exception)
             {
-                // Any database error becomes an empty list, so callers cannot tell an error from
-                // an empty table.
-                return new List<Category>();
+                // A database error goes on to the caller, which reports it, so it is never taken
+                // for an empty table.
+                throw;
             }
         }
 

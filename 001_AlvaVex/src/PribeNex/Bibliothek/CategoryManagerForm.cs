@@ -63,9 +63,7 @@ namespace PribeNex.Bibliothek {
                 () => "Noch keine Kategorien. Leg eine mit Neu an.",
                 tooltip,
                 "Die Liste ist leer. Mit Neu leerst du die Felder, mit Speichern legst du die erste Kategorie an.");
-            // A failed query never reaches the catch here: GetAllActiveCategories swallows its own
-            // exceptions and returns an empty list, so a database error shows up as the empty hint
-            // rather than a message.
+            // A failed query reaches the catch in LoadCategories and is shown as a message.
             LoadCategories();
 
             tooltip.SetToolTip(lblTitel, "Kategorien für deine Fragmente.");

@@ -195,8 +195,6 @@ namespace PribeNex.Bibliothek
                     kachel.Description = zeile["Description"].ToString();
                     kachel.CategoryColor = CodeFragmentControl.GemerkteFarbe(id)
                         ?? (kategorie == null ? DesignSystem.BG_LIGHT : Kategoriefarben[kategorie.Id % Kategoriefarben.Length]);
-                    // Das Laden der Kachel setzt die Schriftfarbe zurück; erneut passend zur Farbe stellen.
-                    kachel.Load += (s, e) => kachel.CategoryColor = kachel.CategoryColor;
                     Farbschema.Ausnehmen(kachel);
                     _kacheln.Controls.Add(kachel);
                 }

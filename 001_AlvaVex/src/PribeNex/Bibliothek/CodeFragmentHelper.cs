@@ -158,15 +158,15 @@ namespace PribeNex.Bibliothek
             htmlBuilder.AppendLine("                    isVisible = false;");
             htmlBuilder.AppendLine("                }");
             htmlBuilder.AppendLine("");
-            // Category text here still carries the "Kategorie: " label, so this is a substring
-            // test and a short category also matches longer names containing it.
-            htmlBuilder.AppendLine("                if (categoryFilter && !category.includes(categoryFilter)) {");
+            // Category text here still carries the "Kategorie: " label, so the whole line is
+            // compared and a short category does not match longer names containing it.
+            htmlBuilder.AppendLine("                if (categoryFilter && category !== 'kategorie: ' + categoryFilter) {");
             htmlBuilder.AppendLine("                    isVisible = false;");
             htmlBuilder.AppendLine("                }");
             htmlBuilder.AppendLine("");
-            // Tags are tested as a substring of the whole comma list, so a tag like "net" also
-            // matches a fragment tagged "dotnet".
-            htmlBuilder.AppendLine("                if (tagFilter && !tags.includes(tagFilter)) {");
+            // Tags are compared one by one from the comma list, so a tag like "net" does not
+            // match a fragment tagged "dotnet".
+            htmlBuilder.AppendLine("                if (tagFilter && tags.split(',').indexOf(tagFilter) < 0) {");
             htmlBuilder.AppendLine("                    isVisible = false;");
             htmlBuilder.AppendLine("                }");
             htmlBuilder.AppendLine("");

@@ -877,7 +877,7 @@ namespace PribeNex.Bibliothek
         {
             try
             {
-                var fragmentEditor = new CodeFragmentEditorForm(_connectionString);
+                using var fragmentEditor = new CodeFragmentEditorForm(_connectionString);
                 if (fragmentEditor.ShowDialog() == DialogResult.OK)
                 {
                     LadeCodeFragmente();
@@ -900,7 +900,7 @@ namespace PribeNex.Bibliothek
                     CodeFragment fragment = SelectedFragment;
                     if (fragment != null)
                     {
-                        var fragmentEditor = new CodeFragmentEditorForm(fragment, _connectionString);
+                        using var fragmentEditor = new CodeFragmentEditorForm(fragment, _connectionString);
                         if (fragmentEditor.ShowDialog() == DialogResult.OK)
                         {
                             LadeCodeFragmente();
@@ -1022,6 +1022,9 @@ namespace PribeNex.Bibliothek
             {
                 dialog.ShowDialog(this);
             }
+            // Umbenannte oder ausgeblendete Kategorien gleich in Liste und Details zeigen.
+            LadeCodeFragmente();
+            AktualisiereListe();
         }
         private void SetzeTooltips()
         {
