@@ -111,11 +111,11 @@ namespace PribeNex
 
             // Dark button colours are only passed when the scheme is not active. An active scheme
             // styles the buttons itself.
-            var a = !Farbschema.Aktiv && Farbschema.IstDunkel ? Farbschema.DunkleKnopffarben() : null;
-            var knopfSchliessen = Knopf(Erklaerfenster.Texte.Schliessen, "dismiss", Knopfart.Haupt, a);
+            var farben = !Farbschema.Aktiv && Farbschema.IstDunkel ? Farbschema.DunkleKnopffarben() : null;
+            var knopfSchliessen = Knopf(Erklaerfenster.Texte.Schliessen, "dismiss", Knopfart.Haupt, farben);
             knopfSchliessen.DialogResult = DialogResult.OK;
 
-            knopfKopieren = Knopf(Erklaerfenster.Texte.Kopieren, "copy", Knopfart.Neben, a);
+            knopfKopieren = Knopf(Erklaerfenster.Texte.Kopieren, "copy", Knopfart.Neben, farben);
             knopfKopieren.Click += (s, e) => Kopieren();
             hinweise.SetToolTip(knopfKopieren, Erklaerfenster.Texte.KopierenHinweis);
 
@@ -440,9 +440,9 @@ namespace PribeNex
             {
                 // Anti-aliasing is only needed for the rounded selection shape.
                 gr.SmoothingMode = SmoothingMode.AntiAlias;
-                using (var weg2 = Gerundet(flaeche, S(6)))
+                using (var pfad = Gerundet(flaeche, S(6)))
                 using (var hell = new SolidBrush(Color.FromArgb(Farbschema.IstDunkel ? 70 : 34, Akzent)))
-                { gr.FillPath(hell, weg2); }
+                { gr.FillPath(hell, pfad); }
                 using (var leiste = new SolidBrush(Akzent))
                 { gr.FillRectangle(leiste, flaeche.X, flaeche.Y + S(6), S(3), flaeche.Height - S(12)); }
             }
@@ -519,7 +519,7 @@ namespace PribeNex
                 Zeichne(e.Graphics);
             }
 
-            private Color Text1 { get { return Erklaerfenster.Z(Color.FromArgb(27, 31, 35)); } }
+            private Color Textfarbe { get { return Erklaerfenster.Z(Color.FromArgb(27, 31, 35)); } }
             private Color Leise { get { return Erklaerfenster.Z(Color.FromArgb(87, 96, 106)); } }
             private Color Linie { get { return Erklaerfenster.Z(Color.FromArgb(226, 230, 235)); } }
 
@@ -534,19 +534,19 @@ namespace PribeNex
                 if (weg == null) { return 0; }
                 int y = 0;
 
-                y = Absatz(g, weg.Titel, titel, Text1, y);
+                y = Absatz(g, weg.Titel, titel, Textfarbe, y);
                 if (!string.IsNullOrWhiteSpace(weg.Bezug))
                 { y = Absatz(g, weg.Bezug, Font, Leise, y + S(2)); }
 
                 if (!string.IsNullOrWhiteSpace(weg.Kurz))
-                { y = Absatz(g, weg.Kurz, Font, Text1, y + S(12)); }
+                { y = Absatz(g, weg.Kurz, Font, Textfarbe, y + S(12)); }
 
                 if (!string.IsNullOrWhiteSpace(weg.Regel))
                 {
                     y = Kopf(g, Rechenweg.Abschnitte.Regel, y);
                     if (!string.IsNullOrWhiteSpace(weg.Quelle))
                     { y = Absatz(g, weg.Quelle, fett, Erklaerfenster.Akzent, y); }
-                    y = Absatz(g, weg.Regel, Font, Text1, y + S(2));
+                    y = Absatz(g, weg.Regel, Font, Textfarbe, y + S(2));
                 }
 
                 var kriterien = weg.Kriterien.Where(k => !string.IsNullOrWhiteSpace(k)).ToList();
@@ -614,7 +614,7 @@ namespace PribeNex
                         TextRenderer.DrawText(g, "•", Font, new Point(S(2), y), Leise, TextFormatFlags.NoPrefix);
                         TextRenderer.DrawText(g, p, Font,
                             new Rectangle(einzug, y, Width - einzug, groesse.Height),
-                            Text1,
+                            Textfarbe,
                             TextFormatFlags.NoPrefix | TextFormatFlags.TextBoxControl | TextFormatFlags.WordBreak);
                     }
                     y += groesse.Height + S(4);
@@ -636,16 +636,16 @@ namespace PribeNex
                 // 120. A longest value of 150 widens it to min(200, 150) = 150. Then rest = 600 −
                 // 150 − 14 = 436, the description column gets (int)(436 × 0.52) = 226, and the
                 // calculation gets 436 − 226 − 14 = 196.
-                int spaltOffen = Math.Max(S(110), Width / 5);
+                int wertBreit = Math.Max(S(110), Width / 5);
                 foreach (var s in weg.Schritte)
                 {
                     int breit = TextRenderer.MeasureText(s.Wert ?? string.Empty, fett).Width + S(4);
                     // An einem schmalen Fenster bleibt sonst kein Platz
                     // mehr für die Rechnung und die Angabe zugleich.
                     if (!string.IsNullOrEmpty(s.Wert))
-                    { spaltOffen = Math.Min(Width / 3, Math.Max(spaltOffen, breit)); }
+                    { wertBreit = Math.Min(Width / 3, Math.Max(wertBreit, breit)); }
                 }
-                int rest = Width - spaltOffen - luecke;
+                int rest = Width - wertBreit - luecke;
                 int bezug = (int)(rest * 0.52);
                 int rechnung = rest - bezug - luecke;
 
@@ -653,9 +653,9 @@ namespace PribeNex
                 {
                     var schrift = s.IstSumme ? fett : Font;
                     string angabe = s.Text ?? string.Empty;
-                    string mit = s.Rechnung ?? string.Empty;
+                    string einsetzung = s.Rechnung ?? string.Empty;
                     string ergebnis = s.Wert ?? string.Empty;
-                    bool ohneRechnung = mit.Trim().Length == 0;
+                    bool ohneRechnung = einsetzung.Trim().Length == 0;
 
                     // Ohne Rechnung reicht die Angabe bis zur Wertspalte,
                     // sonst bliebe ein breiter Streifen leer.
@@ -677,9 +677,9 @@ namespace PribeNex
                     var maessAngabe = TextRenderer.MeasureText(angabe, schrift, new Size(angabeBreit, 0),
                         TextFormatFlags.NoPrefix | TextFormatFlags.TextBoxControl | TextFormatFlags.WordBreak);
                     var maessRechnung = ohneRechnung ? Size.Empty
-                        : TextRenderer.MeasureText(mit, Font, new Size(rechnung, 0),
+                        : TextRenderer.MeasureText(einsetzung, Font, new Size(rechnung, 0),
                             TextFormatFlags.NoPrefix | TextFormatFlags.TextBoxControl | TextFormatFlags.WordBreak);
-                    var maessWert = TextRenderer.MeasureText(ergebnis, schrift, new Size(spaltOffen, 0),
+                    var maessWert = TextRenderer.MeasureText(ergebnis, schrift, new Size(wertBreit, 0),
                         TextFormatFlags.NoPrefix | TextFormatFlags.Right
                         | TextFormatFlags.TextBoxControl | TextFormatFlags.WordBreak);
 
@@ -691,16 +691,16 @@ namespace PribeNex
                     if (g != null)
                     {
                         TextRenderer.DrawText(g, angabe, schrift,
-                            new Rectangle(0, y + S(3), angabeBreit, zeilenhoehe), Text1,
+                            new Rectangle(0, y + S(3), angabeBreit, zeilenhoehe), Textfarbe,
                             TextFormatFlags.NoPrefix | TextFormatFlags.TextBoxControl | TextFormatFlags.WordBreak);
                         if (!ohneRechnung)
                         {
-                            TextRenderer.DrawText(g, mit, Font,
+                            TextRenderer.DrawText(g, einsetzung, Font,
                                 new Rectangle(bezug + luecke, y + S(3), rechnung, zeilenhoehe), Leise,
                                 TextFormatFlags.NoPrefix | TextFormatFlags.TextBoxControl | TextFormatFlags.WordBreak);
                         }
                         TextRenderer.DrawText(g, ergebnis, schrift,
-                            new Rectangle(Width - spaltOffen, y + S(3), spaltOffen, zeilenhoehe), Text1,
+                            new Rectangle(Width - wertBreit, y + S(3), wertBreit, zeilenhoehe), Textfarbe,
                             TextFormatFlags.NoPrefix | TextFormatFlags.Right
                             | TextFormatFlags.TextBoxControl | TextFormatFlags.WordBreak);
 
@@ -741,7 +741,7 @@ namespace PribeNex
                     g.SmoothingMode = SmoothingMode.Default;
                     TextRenderer.DrawText(g, text, fett,
                         new Rectangle(polster, rahmen.Y + polster, Width - 2 * polster, groesse.Height),
-                        Text1,
+                        Textfarbe,
                         TextFormatFlags.NoPrefix | TextFormatFlags.TextBoxControl | TextFormatFlags.WordBreak);
                 }
                 // The bottom includes the 2 gap above the box and its padding on both sides.
