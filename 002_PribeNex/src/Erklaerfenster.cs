@@ -417,7 +417,7 @@ namespace PribeNex
             var groesse = TextRenderer.MeasureText(
                 nennen, liste.Font,
                 new Size(breite, 0),
-                TextFormatFlags.NoPrefix | TextFormatFlags.TextBoxControl | TextFormatFlags.WordBreak);
+                Umbruch);
             // A ListBox item height above 255 is rejected by Windows Forms, so very long titles
             // are cut off at that height. For example, a text 20 high gives max(36, 36) = 36 at
             // scale 1, and a text 260 high gives 255.
@@ -583,13 +583,13 @@ namespace PribeNex
             {
                 var groesse = TextRenderer.MeasureText(
                     text, schrift, new Size(Width, 0),
-                    TextFormatFlags.NoPrefix | TextFormatFlags.TextBoxControl | TextFormatFlags.WordBreak);
+                    Umbruch);
                 if (g != null)
                 {
                     TextRenderer.DrawText(g, text, schrift,
                         new Rectangle(0, y, Width, groesse.Height),
                         farbe,
-                        TextFormatFlags.NoPrefix | TextFormatFlags.TextBoxControl | TextFormatFlags.WordBreak);
+                        Umbruch);
                 }
                 return y + groesse.Height;
             }
@@ -608,14 +608,14 @@ namespace PribeNex
                 foreach (string p in punkte)
                 {
                     var groesse = TextRenderer.MeasureText(p, Font, new Size(Width - einzug, 0),
-                        TextFormatFlags.NoPrefix | TextFormatFlags.TextBoxControl | TextFormatFlags.WordBreak);
+                        Umbruch);
                     if (g != null)
                     {
                         TextRenderer.DrawText(g, "•", Font, new Point(S(2), y), Leise, TextFormatFlags.NoPrefix);
                         TextRenderer.DrawText(g, p, Font,
                             new Rectangle(einzug, y, Width - einzug, groesse.Height),
                             Textfarbe,
-                            TextFormatFlags.NoPrefix | TextFormatFlags.TextBoxControl | TextFormatFlags.WordBreak);
+                            Umbruch);
                     }
                     y += groesse.Height + S(4);
                 }
@@ -675,10 +675,10 @@ namespace PribeNex
                     }
 
                     var maessAngabe = TextRenderer.MeasureText(angabe, schrift, new Size(angabeBreit, 0),
-                        TextFormatFlags.NoPrefix | TextFormatFlags.TextBoxControl | TextFormatFlags.WordBreak);
+                        Umbruch);
                     var maessRechnung = ohneRechnung ? Size.Empty
                         : TextRenderer.MeasureText(einsetzung, Font, new Size(rechnung, 0),
-                            TextFormatFlags.NoPrefix | TextFormatFlags.TextBoxControl | TextFormatFlags.WordBreak);
+                            Umbruch);
                     var maessWert = TextRenderer.MeasureText(ergebnis, schrift, new Size(wertBreit, 0),
                         TextFormatFlags.NoPrefix | TextFormatFlags.Right
                         | TextFormatFlags.TextBoxControl | TextFormatFlags.WordBreak);
@@ -692,12 +692,12 @@ namespace PribeNex
                     {
                         TextRenderer.DrawText(g, angabe, schrift,
                             new Rectangle(0, y + S(3), angabeBreit, zeilenhoehe), Textfarbe,
-                            TextFormatFlags.NoPrefix | TextFormatFlags.TextBoxControl | TextFormatFlags.WordBreak);
+                            Umbruch);
                         if (!ohneRechnung)
                         {
                             TextRenderer.DrawText(g, einsetzung, Font,
                                 new Rectangle(bezug + luecke, y + S(3), rechnung, zeilenhoehe), Leise,
-                                TextFormatFlags.NoPrefix | TextFormatFlags.TextBoxControl | TextFormatFlags.WordBreak);
+                                Umbruch);
                         }
                         TextRenderer.DrawText(g, ergebnis, schrift,
                             new Rectangle(Width - wertBreit, y + S(3), wertBreit, zeilenhoehe), Textfarbe,
@@ -722,7 +722,7 @@ namespace PribeNex
                 int polster = S(12);
                 var groesse = TextRenderer.MeasureText(
                     text, fett, new Size(Width - 2 * polster, 0),
-                    TextFormatFlags.NoPrefix | TextFormatFlags.TextBoxControl | TextFormatFlags.WordBreak);
+                    Umbruch);
                 var rahmen = new Rectangle(0, y + S(2), Width - 1, groesse.Height + 2 * polster);
 
                 if (g != null)
@@ -742,7 +742,7 @@ namespace PribeNex
                     TextRenderer.DrawText(g, text, fett,
                         new Rectangle(polster, rahmen.Y + polster, Width - 2 * polster, groesse.Height),
                         Textfarbe,
-                        TextFormatFlags.NoPrefix | TextFormatFlags.TextBoxControl | TextFormatFlags.WordBreak);
+                        Umbruch);
                 }
                 // The bottom includes the 2 gap above the box and its padding on both sides.
                 return rahmen.Bottom;
