@@ -286,18 +286,18 @@ namespace PribeNex
             {
                 using (var bild = new Bitmap(feld.ClientSize.Width, feld.ClientSize.Height, PixelFormat.Format32bppArgb))
                 {
-                    using (Graphics gedreht = Graphics.FromImage(bild))
+                    using (Graphics bildflaeche = Graphics.FromImage(bild))
                     {
-                        gedreht.Clear(Color.White);
-                        IntPtr dc = gedreht.GetHdc();
+                        bildflaeche.Clear(Color.White);
+                        IntPtr dc = bildflaeche.GetHdc();
                         try
                         {
-                            Message einfaerber = Message.Create(Handle, NachrichtMalen, dc, IntPtr.Zero);
-                            base.WndProc(ref einfaerber);
+                            Message umgeleitet = Message.Create(Handle, NachrichtMalen, dc, IntPtr.Zero);
+                            base.WndProc(ref umgeleitet);
                         }
                         finally
                         {
-                            gedreht.ReleaseHdc(dc);
+                            bildflaeche.ReleaseHdc(dc);
                         }
                     }
                     Umkehren(bild);
@@ -324,15 +324,15 @@ namespace PribeNex
                 Marshal.Copy(daten.Scan0, pixel, 0, anzahl);
                 for (int i = 0; i < anzahl; i++)
                 {
-                    int alpha = pixel[i] | unchecked((int)0xff000000); // Alpha-Kanal voll deckend setzen
+                    int deckend = pixel[i] | unchecked((int)0xff000000); // Alpha-Kanal voll deckend setzen
                     int umgekehrt;
-                    if (!Umgekehrt.TryGetValue(alpha, out umgekehrt))
+                    if (!Umgekehrt.TryGetValue(deckend, out umgekehrt))
                     {
-                        umgekehrt = Dunkelpunkt(Color.FromArgb(alpha)).ToArgb();
+                        umgekehrt = Dunkelpunkt(Color.FromArgb(deckend)).ToArgb();
                         // Zwischenspeicher nur begrenzt füllen
                         if (Umgekehrt.Count < 20000)
                         {
-                            Umgekehrt[alpha] = umgekehrt;
+                            Umgekehrt[deckend] = umgekehrt;
                         }
                     }
                     pixel[i] = umgekehrt;
