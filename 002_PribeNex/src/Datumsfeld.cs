@@ -233,8 +233,7 @@ namespace PribeNex
             SendMessage(kalender, McmSetColor, (IntPtr)McscMonthbk, (IntPtr)hintergrund);
             // Tage außerhalb des aktuellen Monats gedämpft
             SendMessage(kalender, McmSetColor, (IntPtr)McscTrailingtext, (IntPtr)System.Drawing.ColorTranslator.ToWin32(Dunkelpunkt(Color.FromArgb(0x96, 0x96, 0x96))));
-            Rechteck sollgroesse;
-            sollgroesse = new Rechteck();
+            Rechteck sollgroesse = new Rechteck();
             if (SendMessage(kalender, McmGetMinReqRect, IntPtr.Zero, ref sollgroesse) != IntPtr.Zero)
             {
                 int breite = sollgroesse.Rechts - sollgroesse.Links;
