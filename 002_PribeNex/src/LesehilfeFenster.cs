@@ -113,26 +113,26 @@ namespace PribeNex
             // Font-based auto-scaling would scale a second time when fonts change below.
             AutomatischAus(form);
 
-            Size? alteKoerper = null;
+            Size? altSichtbar = null;
             Size altRand = Size.Empty;
             // A scrolled window is first enlarged to its full content so Scale sees an unclipped
             // layout; its visible size is restored afterwards.
             if (form.AutoScroll && form.WindowState == FormWindowState.Normal)
             {
                 var koerper = form.DisplayRectangle.Size;
-                var eltern = form.ClientSize;
-                if (koerper.Width > eltern.Width || koerper.Height > eltern.Height)
+                var sichtbar = form.ClientSize;
+                if (koerper.Width > sichtbar.Width || koerper.Height > sichtbar.Height)
                 {
-                    alteKoerper = eltern;
+                    altSichtbar = sichtbar;
                     // Window border and title bar, kept fixed while the client area is scaled.
-                    altRand = form.Size - eltern;
+                    altRand = form.Size - sichtbar;
 
                     // Scrolled-away controls have shifted positions; resetting to the origin keeps
                     // them at their real coordinates.
                     form.AutoScrollPosition = Point.Empty;
                     form.ClientSize = new Size(
-                        Math.Max(koerper.Width, eltern.Width),
-                        Math.Max(koerper.Height, eltern.Height));
+                        Math.Max(koerper.Width, sichtbar.Width),
+                        Math.Max(koerper.Height, sichtbar.Height));
                 }
             }
 
@@ -215,10 +215,10 @@ namespace PribeNex
 
             // The old visible client size times the ratio plus the unchanged border, e.g. 400 ×
             // 1.25 = 500 plus border.
-            if (alteKoerper.HasValue)
+            if (altSichtbar.HasValue)
                 form.Size = new Size(
-                    altRand.Width + (int)Math.Round(alteKoerper.Value.Width * verhaeltnis),
-                    altRand.Height + (int)Math.Round(alteKoerper.Value.Height * verhaeltnis));
+                    altRand.Width + (int)Math.Round(altSichtbar.Value.Width * verhaeltnis),
+                    altRand.Height + (int)Math.Round(altSichtbar.Value.Height * verhaeltnis));
 
             // Runs after the window has its final size, because the allowed splitter range depends
             // on it.
@@ -452,8 +452,8 @@ namespace PribeNex
                 // At least 4 px, so a header row cannot round away to nothing.
                 grid.ColumnHeadersHeight = Math.Max(4, (int)Math.Round(grid.ColumnHeadersHeight * verhaeltnis));
 
-                foreach (DataGridViewRow altezeile in grid.Rows)
-                    altezeile.Height = (int)Math.Round(altezeile.Height * verhaeltnis);
+                foreach (DataGridViewRow zeile in grid.Rows)
+                    zeile.Height = (int)Math.Round(zeile.Height * verhaeltnis);
 
                 // Grids in Fill mode widen by themselves; the columns of all others are scaled.
                 if (grid.AutoSizeColumnsMode != DataGridViewAutoSizeColumnsMode.Fill)
