@@ -136,8 +136,8 @@ namespace PribeNex
 
             int beste = -1;            // das kleinste, das gross genug ist
             int besteKante = 0;
-            int oftKante = 0;          // Kantenlaenge des groessten ueberhaupt
-            int oft = -1;              // das groesste ueberhaupt
+            int groessteKante = 0;     // Kantenlaenge des groessten ueberhaupt
+            int groesste = -1;         // das groesste ueberhaupt
 
             for (int i = 0; i < anzahl; i++)
             {
@@ -155,16 +155,16 @@ namespace PribeNex
                     besteKante = breite;
                 }
 
-                if (breite > oftKante)
+                if (breite > groessteKante)
                 {
-                    oft = i;
-                    oftKante = breite;
+                    groesste = i;
+                    groessteKante = breite;
                 }
             }
 
             // If every frame is smaller than requested, the largest is taken and scaled up in
             // Bild.
-            int nimm = beste >= 0 ? beste : oft;
+            int nimm = beste >= 0 ? beste : groesste;
             if (nimm < 0)
                 return null;
 
@@ -193,7 +193,7 @@ namespace PribeNex
             // damit GDI+ nicht raten muss.
             int pixelGroesse = (besteKante > 0 && nimm == beste)
                 ? besteKante
-                : oftKante;
+                : groessteKante;
 
             // The Icon constructor with a size picks the frame itself from the full file; passing
             // the exact width steers it to the frame chosen above.
