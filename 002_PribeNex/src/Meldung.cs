@@ -206,7 +206,7 @@ namespace PribeNex
             // at least S(120). For example, 1040 px of height, a 64 px header and a 60 px footer
             // at factor 1 give (int)(1040·0.66)=686, and 686−64−60−40 = 522.
             int hoechst = Math.Max(S(120), (int)(arbeit.Height * 0.66) - kopf.Height - fuss.Height - S(40));
-            var querelement = new Meldung.Textflaeche(
+            var textflaeche = new Meldung.Textflaeche(
                 absaetze: Absaetze(rohtext),
                 breite: breiteRolle - S(16),
                 schrift: Font,
@@ -214,8 +214,8 @@ namespace PribeNex
             // If the text is taller than the allowed height, a vertical scrollbar appears.
             // Re-wrapping it narrower by the scrollbar width keeps the right edge of the text from
             // being covered, and it can make the text taller still.
-            if (querelement.Height > hoechst)
-                querelement.Breite(breiteRolle - SystemInformation.VerticalScrollBarWidth - S(4));
+            if (textflaeche.Height > hoechst)
+                textflaeche.Breite(breiteRolle - SystemInformation.VerticalScrollBarWidth - S(4));
 
             rolle = new Panel
             {
@@ -224,7 +224,7 @@ namespace PribeNex
                 AutoScroll = true,
                 BackColor = F(Color.White)
             };
-            rolle.Controls.Add(querelement);
+            rolle.Controls.Add(textflaeche);
 
             // Docking is resolved in reverse order of adding, so the controls added last claim
             // their edge first. The scroll panel is not docked and is placed by Location, so it
@@ -234,7 +234,7 @@ namespace PribeNex
             Controls.Add(kopf);
 
             // Höhe der Rolle wird erst nach dem Umbruch aus der Textfläche abgelesen
-            rolle.Height = Math.Max(S(24), Math.Min(querelement.Height, hoechst));
+            rolle.Height = Math.Max(S(24), Math.Min(textflaeche.Height, hoechst));
 
             ClientSize = new Size(breite, abstand + rolle.Height + S(18) + fuss.Height);
 
