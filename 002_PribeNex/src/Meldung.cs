@@ -259,7 +259,7 @@ namespace PribeNex
             Shown += (s, e) =>
             {
                 // The focus goes to the default button so that Enter triggers it.
-                if (AcceptButton as Control is Control k)
+                if (AcceptButton is Control k)
                     k.Focus();      // Strg+C wird vom Knopf weitergereicht, das Fenster bleibt erreichbar
             };
         }
