@@ -75,10 +75,10 @@ namespace PribeNex
                 float oben = flaeche.Y + (flaeche.Height - seite) / 2f;
                 float zx = grenzen.X + grenzen.Width / 2f;
                 float zy = grenzen.Y + grenzen.Height / 2f;
-                using (Matrix feld = new Matrix())
+                using (Matrix verschiebung = new Matrix())
                 {
-                    feld.Translate(links + seite / 2f - zx, oben + seite / 2f - zy);
-                    weg.Transform(feld);
+                    verschiebung.Translate(links + seite / 2f - zx, oben + seite / 2f - zy);
+                    weg.Transform(verschiebung);
                 }
 
                 // The caller's smoothing and pixel-offset modes are saved here and restored after
