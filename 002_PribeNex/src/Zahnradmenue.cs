@@ -100,7 +100,7 @@ namespace PribeNex
             // the next time the menu opens; at factor 1.15 a 9 pt menu font becomes 10.35 pt.
             if (menue != null) menue.Font = new Font(SystemFonts.MenuFont.FontFamily, SystemFonts.MenuFont.Size * Lesehilfe.Faktor);
             if (optionen.Einstellungen != null) punkte.Add(Punkt(optionen, optionen.TextEinstellungen, "settings", optionen.HinweisEinstellungen, optionen.Einstellungen));
-            if (optionen.Weitere != null) { var weitere = optionen.Weitere(); if (weitere != null) foreach (var etw in weitere) punkte.Add(etw); }
+            if (optionen.Weitere != null) { var weitere = optionen.Weitere(); if (weitere != null) foreach (var punkt in weitere) punkte.Add(punkt); }
             if (optionen.Schriftgroesse)
             {
                 // A separator is only added when something precedes it, so the menu never starts
@@ -109,7 +109,7 @@ namespace PribeNex
                 var schrift = Punkt(optionen, string.Format(optionen.TextSchriftgroesse, Lesehilfe.Prozent), "text_font_size", optionen.HinweisSchriftgroesse, null);
                 // The copy in gewaehlt gives each click handler its own step value instead of
                 // sharing the loop variable.
-                foreach (var stufe in Lesehilfe.Stufen) { var gewaehlt = stufe; var etw = new ToolStripMenuItem(stufe + " %") { Checked = stufe == Lesehilfe.Prozent, ToolTipText = stufe == 100 ? optionen.HinweisStufeNormal : string.Format(optionen.HinweisStufe, stufe) }; etw.Click += (s, e) => Lesehilfe.Setze(gewaehlt); schrift.DropDownItems.Add(etw); }
+                foreach (var stufe in Lesehilfe.Stufen) { var gewaehlt = stufe; var punkt = new ToolStripMenuItem(stufe + " %") { Checked = stufe == Lesehilfe.Prozent, ToolTipText = stufe == 100 ? optionen.HinweisStufeNormal : string.Format(optionen.HinweisStufe, stufe) }; punkt.Click += (s, e) => Lesehilfe.Setze(gewaehlt); schrift.DropDownItems.Add(punkt); }
                 punkte.Add(schrift);
             }
             if (Farbschema.Aktiv)
