@@ -34,10 +34,10 @@ namespace PribeNex
         /// </summary>
         public static bool IstUnvollstaendig(string json)
         {
-            string r = (json ?? string.Empty).Trim();
+            string inhalt = (json ?? string.Empty).Trim();
             // Whitespace around the content is ignored; null or empty content counts as
             // incomplete.
-            return !r.StartsWith("{") || !r.EndsWith("}");
+            return !inhalt.StartsWith("{") || !inhalt.EndsWith("}");
         }
 
         /// <summary>

@@ -413,9 +413,9 @@ namespace PribeNex
             // Leaves room for the scroll bar and the insets ListeZeichnen uses, so the measured
             // wrap matches the drawn wrap.
             int breite = Math.Max(S(80), sichtbar - SystemInformation.VerticalScrollBarWidth - S(28));
-            var nennen = weg == null ? string.Empty : weg.Titel;
+            var titel = weg == null ? string.Empty : weg.Titel;
             var groesse = TextRenderer.MeasureText(
-                nennen, liste.Font,
+                titel, liste.Font,
                 new Size(breite, 0),
                 Umbruch);
             // A ListBox item height above 255 is rejected by Windows Forms, so very long titles
