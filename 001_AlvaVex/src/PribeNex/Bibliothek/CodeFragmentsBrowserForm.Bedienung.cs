@@ -364,10 +364,10 @@ namespace PribeNex.Bibliothek
                 loeschen.Enabled = markiert;
 
                 var schriftfarbe = PribeNex.Farbschema.Farbe(DesignSystem.TEXT_PRIMARY);
-                int kann = PribeNex.LesehilfeFenster.Mass(this, 16);
+                int groesse = PribeNex.LesehilfeFenster.Mass(this, 16);
                 foreach (var punkt in symbolpunkte)
                 {
-                    punkt.Item1.Image = PribeNex.Symbole.Bild(punkt.Item2, kann, schriftfarbe);
+                    punkt.Item1.Image = PribeNex.Symbole.Bild(punkt.Item2, groesse, schriftfarbe);
                 }
             };
 
@@ -805,10 +805,10 @@ namespace PribeNex.Bibliothek
 
         private void Zeilenabstand()
         {
-            int kann = PribeNex.LesehilfeFenster.Mass(this, 6);
-            PribeNex.Knopfstil.Reihe(kann, _btnAddCodeFragment, _btnEditCodeFragment,
+            int abstand = PribeNex.LesehilfeFenster.Mass(this, 6);
+            PribeNex.Knopfstil.Reihe(abstand, _btnAddCodeFragment, _btnEditCodeFragment,
                 _btnDeleteCodeFragment);
-            PribeNex.Knopfstil.Reihe(kann, _btnRefreshHtml, _btnOpenHtml, _btnManageCategories);
+            PribeNex.Knopfstil.Reihe(abstand, _btnRefreshHtml, _btnOpenHtml, _btnManageCategories);
         }
         private void ApplyDesignSystem()
         {
