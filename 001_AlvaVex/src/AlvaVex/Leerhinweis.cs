@@ -57,12 +57,12 @@ namespace AlvaVex
             _schild.BringToFront();    // liegt über der Liste, nicht dahinter
 
             /* Nachziehen, falls die Liste sich verschiebt oder verändert. */
-            EventHandler a = (s, e) => Aktualisieren();
-            liste.SizeChanged += a;
-            liste.LocationChanged += a;
-            liste.VisibleChanged += a;
-            liste.FontChanged += a;
-            liste.BackColorChanged += a;
+            EventHandler nachziehen = (s, e) => Aktualisieren();
+            liste.SizeChanged += nachziehen;
+            liste.LocationChanged += nachziehen;
+            liste.VisibleChanged += nachziehen;
+            liste.FontChanged += nachziehen;
+            liste.BackColorChanged += nachziehen;
 
             Aktualisieren();
         }
@@ -70,12 +70,12 @@ namespace AlvaVex
         public static Leerhinweis An(Control liste, Func<bool> leer, Func<string> text,
                                      ToolTip tipps = null, string tipp = null)
         {
-            var h = new Leerhinweis(liste, leer, text, tipps, tipp);
+            var hinweis = new Leerhinweis(liste, leer, text, tipps, tipp);
             // The tooltip is set after construction because the constructor has no use for it;
             // without both a ToolTip and a non-empty text, no tooltip is set.
             if (tipps != null && !string.IsNullOrEmpty(tipp))
-                tipps.SetToolTip(h._schild, tipp);
-            return h;
+                tipps.SetToolTip(hinweis._schild, tipp);
+            return hinweis;
         }
 
         /// <summary>
