@@ -72,15 +72,15 @@ namespace AlvaVex
 
             foreach (string server in ErmittleServerKandidaten())
             {
-                string forschString;
+                string connectionString;
                 string grund;
-                if (VersucheEinrichtung(server, out forschString, out grund))
+                if (VersucheEinrichtung(server, out connectionString, out grund))
                 {
                     // The first candidate that succeeds wins. The remaining candidates are never
                     // tried.
-                    _connectionString = forschString;
+                    _connectionString = connectionString;
                     // The string is persisted so that the next start tries this server first.
-                    SpeichereConnectionString(forschString);
+                    SpeichereConnectionString(connectionString);
                     return true;
                 }
                 // A null reason means the server could not be reached or failed for a reason other
@@ -113,14 +113,14 @@ namespace AlvaVex
                 return false;
             }
 
-            string forschString;
+            string connectionString;
             string grund;
             // Trimmed so that surrounding whitespace from settings input does not become part of
             // the data source or the stored value.
-            if (VersucheEinrichtung(server.Trim(), out forschString, out grund))
+            if (VersucheEinrichtung(server.Trim(), out connectionString, out grund))
             {
-                _connectionString = forschString;
-                SpeichereConnectionString(forschString);
+                _connectionString = connectionString;
+                SpeichereConnectionString(connectionString);
                 return true;
             }
 
@@ -690,14 +690,14 @@ END";
                     return false;
                 }
 
-                string forschString;
+                string connectionString;
                 string rechteFehler;
                 // Permission details are not shown here. Every failure gets the same "not
                 // reachable" message.
-                if (VersucheEinrichtung(server.Trim(), out forschString, out rechteFehler))
+                if (VersucheEinrichtung(server.Trim(), out connectionString, out rechteFehler))
                 {
-                    _connectionString = forschString;
-                    SpeichereConnectionString(forschString);
+                    _connectionString = connectionString;
+                    SpeichereConnectionString(connectionString);
                     return true;
                 }
 
