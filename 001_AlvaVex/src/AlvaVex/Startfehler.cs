@@ -116,19 +116,19 @@ namespace AlvaVex
                     File.Move(pfad, alt);
                 }
 
-                StringBuilder k = new StringBuilder();
-                k.AppendLine("==== " + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " ====");
-                k.AppendLine("Programm:  AlvaVex " + Version());
-                k.AppendLine("Anlass:    " + (art == Art.ImFenster
+                StringBuilder eintrag = new StringBuilder();
+                eintrag.AppendLine("==== " + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " ====");
+                eintrag.AppendLine("Programm:  AlvaVex " + Version());
+                eintrag.AppendLine("Anlass:    " + (art == Art.ImFenster
                     ? "Unerwarteter Fehler im Fenster, Programm läuft weiter"
                     : art == Art.Start ? "Fehler beim Start, Programm endet" : "Unerwarteter Fehler, Programm endet"));
-                k.AppendLine("EXE:       " + Assembly.GetExecutingAssembly().Location);
-                k.AppendLine("Windows:   " + Windowsfassung() + ", .NET " + Environment.Version?.ToString());
-                k.AppendLine("PribeNex:   " + BeschreibeDatei(
+                eintrag.AppendLine("EXE:       " + Assembly.GetExecutingAssembly().Location);
+                eintrag.AppendLine("Windows:   " + Windowsfassung() + ", .NET " + Environment.Version?.ToString());
+                eintrag.AppendLine("PribeNex:   " + BeschreibeDatei(
                     Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "PribeNex.dll")));
                 if (ausnahme == null)
                 {
-                    k.AppendLine("Ausnahme:  ohne Angabe");
+                    eintrag.AppendLine("Ausnahme:  ohne Angabe");
                 }
                 else
                 {
@@ -138,27 +138,27 @@ namespace AlvaVex
                     // Ursache 1, 2 and so on.
                     while (e != null)
                     {
-                        k.AppendLine((n == 0 ? "Fehler:    " : "Ursache " + n + ": ")
+                        eintrag.AppendLine((n == 0 ? "Fehler:    " : "Ursache " + n + ": ")
                             + e.GetType().FullName + ": " + e.Message);
                         FileLoadException fle = e as FileLoadException;
                         // FusionLog carries binding details for assembly load failures, often the
                         // only hint why a DLL did not load.
                         if (fle != null && !string.IsNullOrEmpty(fle.FusionLog))
-                            k.AppendLine(fle.FusionLog);
+                            eintrag.AppendLine(fle.FusionLog);
                         ReflectionTypeLoadException rle = e as ReflectionTypeLoadException;
                         // Entries in LoaderExceptions can be null, hence the check per element.
                         if (rle != null && rle.LoaderExceptions != null)
-                            foreach (Exception l in rle.LoaderExceptions)
-                                if (l != null) k.AppendLine("  Laden: " + l.GetType().FullName
-                                    + ": " + l.Message);
+                            foreach (Exception ladefehler in rle.LoaderExceptions)
+                                if (ladefehler != null) eintrag.AppendLine("  Laden: " + ladefehler.GetType().FullName
+                                    + ": " + ladefehler.Message);
                         e = e.InnerException;
                         n++;
                     }
-                    k.AppendLine("Verlauf:");
-                    k.AppendLine(ausnahme.ToString());
+                    eintrag.AppendLine("Verlauf:");
+                    eintrag.AppendLine(ausnahme.ToString());
                 }
-                k.AppendLine();
-                File.AppendAllText(pfad, k.ToString(), Encoding.UTF8);
+                eintrag.AppendLine();
+                File.AppendAllText(pfad, eintrag.ToString(), Encoding.UTF8);
                 return pfad;
             }
             catch (Exception)
@@ -173,11 +173,11 @@ namespace AlvaVex
         {
             try
             {
-                Assembly a = Assembly.GetExecutingAssembly();
-                AssemblyInformationalVersionAttribute v = (AssemblyInformationalVersionAttribute)
-                    Attribute.GetCustomAttribute(a, typeof(AssemblyInformationalVersionAttribute));
+                Assembly programm = Assembly.GetExecutingAssembly();
+                AssemblyInformationalVersionAttribute fassung = (AssemblyInformationalVersionAttribute)
+                    Attribute.GetCustomAttribute(programm, typeof(AssemblyInformationalVersionAttribute));
                 // The informational version is preferred; without it the assembly version is used.
-                return v != null ? v.InformationalVersion : a.GetName().Version.ToString();
+                return fassung != null ? fassung.InformationalVersion : programm.GetName().Version.ToString();
             }
             catch (Exception)
             {
@@ -192,13 +192,13 @@ namespace AlvaVex
         {
             try
             {
-                using (RegistryKey k = Registry.LocalMachine.OpenSubKey(
+                using (RegistryKey schluessel = Registry.LocalMachine.OpenSubKey(
                     @"SOFTWARE\Microsoft\Windows NT\CurrentVersion"))
                 {
-                    if (k != null)
-                        return k.GetValue("ProductName")?.ToString()
-                            + " " + k.GetValue("DisplayVersion")?.ToString()
-                            + ", Build " + k.GetValue("CurrentBuild")?.ToString();
+                    if (schluessel != null)
+                        return schluessel.GetValue("ProductName")?.ToString()
+                            + " " + schluessel.GetValue("DisplayVersion")?.ToString()
+                            + ", Build " + schluessel.GetValue("CurrentBuild")?.ToString();
                 }
             }
             catch (Exception) { }
