@@ -100,16 +100,15 @@ namespace PribeNex.Bibliothek
                 if (existingInactive != null)
                 {
                     var categoryId = (int)existingInactive["Id"];
-                    var reactivated = _sqlDatabase.Ausfuehren(
+                    // Returns false if no row changed, for example when the row was removed
+                    // between the lookup and the update.
+                    return _sqlDatabase.Ausfuehren(
                         "UPDATE Categories SET IsActive = 1, Description = @Description WHERE Id = @Id",
                         p =>
                         {
                             p.AddWithValue("@Description", normalizedDescription);
                             p.AddWithValue("@Id", categoryId);
                         }) > 0;
-                    // Returns false if no row changed, for example when the row was removed
-                    // between the lookup and the update.
-                    return reactivated;
                 }
 
                 var values = new Dictionary<string, object>

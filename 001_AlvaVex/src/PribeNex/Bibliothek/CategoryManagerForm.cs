@@ -55,30 +55,29 @@ namespace PribeNex.Bibliothek {
             // Layout must follow styling and come before the empty-list hint is attached, because
             // it resizes the list box the hint is bound to.
             RichteAus();
-            var tooltip = _tipps;
             // The hint is created before LoadCategories so that RefreshListBox finds it non-null
             // and shows it at once when the first load returns no rows.
             _leerhinweis = AlvaVex.Leerhinweis.An(listBoxCategories,
                 () => listBoxCategories.Items.Count == 0,
                 () => "Noch keine Kategorien. Leg eine mit Neu an.",
-                tooltip,
+                _tipps,
                 "Die Liste ist leer. Mit Neu leerst du die Felder, mit Speichern legst du die erste Kategorie an.");
             // A failed query reaches the catch in LoadCategories and is shown as a message.
             LoadCategories();
 
-            tooltip.SetToolTip(lblTitel, "Kategorien für deine Fragmente.");
-            tooltip.SetToolTip(listBoxCategories, "Alle Kategorien. Anklicken füllt Name und Beschreibung zum Ändern.");
-            tooltip.SetToolTip(labelName, "Name der Kategorie.");
-            tooltip.SetToolTip(textBoxName, "Name der Kategorie, wie er in der Auswahl im Editor steht. Pflichtfeld.");
-            tooltip.SetToolTip(labelDescription, "Wofür die Kategorie gedacht ist.");
-            tooltip.SetToolTip(textBoxDescription, "Wofür die Kategorie gedacht ist. Freiwillig.");
-            tooltip.SetToolTip(labelId, "Interne Kennung der markierten Kategorie.");
-            tooltip.SetToolTip(buttonAdd, "Leert die Felder für eine neue Kategorie. Gespeichert wird mit Speichern.");
-            tooltip.SetToolTip(buttonUpdate, "Speichert die markierte Kategorie oder legt eine neue an, wenn keine markiert ist.");
-            tooltip.SetToolTip(buttonDelete, "Blendet die markierte Kategorie nach Rückfrage aus. Ihre Fragmente zeigen danach keine Kategorie an; legst du eine gleichnamige Kategorie neu an, ist die alte samt Zuordnung wieder da.");
-            tooltip.SetToolTip(buttonClear, "Verwirft die Änderungen in den Feldern und zeigt wieder die gespeicherten Werte.");
+            _tipps.SetToolTip(lblTitel, "Kategorien für deine Fragmente.");
+            _tipps.SetToolTip(listBoxCategories, "Alle Kategorien. Anklicken füllt Name und Beschreibung zum Ändern.");
+            _tipps.SetToolTip(labelName, "Name der Kategorie.");
+            _tipps.SetToolTip(textBoxName, "Name der Kategorie, wie er in der Auswahl im Editor steht. Pflichtfeld.");
+            _tipps.SetToolTip(labelDescription, "Wofür die Kategorie gedacht ist.");
+            _tipps.SetToolTip(textBoxDescription, "Wofür die Kategorie gedacht ist. Freiwillig.");
+            _tipps.SetToolTip(labelId, "Interne Kennung der markierten Kategorie.");
+            _tipps.SetToolTip(buttonAdd, "Leert die Felder für eine neue Kategorie. Gespeichert wird mit Speichern.");
+            _tipps.SetToolTip(buttonUpdate, "Speichert die markierte Kategorie oder legt eine neue an, wenn keine markiert ist.");
+            _tipps.SetToolTip(buttonDelete, "Blendet die markierte Kategorie nach Rückfrage aus. Ihre Fragmente zeigen danach keine Kategorie an; legst du eine gleichnamige Kategorie neu an, ist die alte samt Zuordnung wieder da.");
+            _tipps.SetToolTip(buttonClear, "Verwirft die Änderungen in den Feldern und zeigt wieder die gespeicherten Werte.");
             // Applied last so the styling covers every tooltip registered above.
-            PribeNex.Tooltipstil.FuerFenster(this, tooltip);
+            PribeNex.Tooltipstil.FuerFenster(this, _tipps);
         }
 
         /// <summary>
