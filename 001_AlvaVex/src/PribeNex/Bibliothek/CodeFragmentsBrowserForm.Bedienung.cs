@@ -438,8 +438,8 @@ namespace PribeNex.Bibliothek
                 new PribeNex.Knopffarben
                 {
                     Flaeche = kopffarbe,
-                    FlaecheHover = Color.FromArgb(66, 165, 245),
-                    FlaecheGedrueckt = Color.FromArgb(25, 118, 210),
+                    FlaecheHover = DesignSystem.PRIMARY_LIGHT,
+                    FlaecheGedrueckt = DesignSystem.PRIMARY_DARK,
                     Text = Color.White,
                     Linie = kopffarbe,
                     Akzent = Color.White
