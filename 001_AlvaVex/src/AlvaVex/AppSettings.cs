@@ -332,7 +332,7 @@ namespace AlvaVex
             CategoryColor = BackColor;
 
             // Panel styling
-            this.Padding = new Padding(8);
+            this.Padding = new Padding(DesignSystem.SPACING_SMALL);
             this.BorderStyle = BorderStyle.FixedSingle;
             titleLabel.AutoSize = false;
             titleLabel.Dock = DockStyle.Fill;
