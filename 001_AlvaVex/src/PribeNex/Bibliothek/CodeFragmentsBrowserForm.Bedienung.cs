@@ -787,7 +787,7 @@ namespace PribeNex.Bibliothek
             DesignSystem.StyleButtonSecondary(_btnRefreshHtml, "arrow_sync");
             DesignSystem.StyleButtonSecondary(_btnOpenHtml, "open");
 
-            Shown += (s, e) => Zeilenabstand();
+            Shown += (s, e) => RichteKnopfreihenAus();
 
             // Button spacing is recalculated when the reading aid changes, but only while the form
             // is visible. The static event handler is removed on close, so the closed form is not
@@ -796,14 +796,14 @@ namespace PribeNex.Bibliothek
             {
                 if (Visible)
                 {
-                    Zeilenabstand();
+                    RichteKnopfreihenAus();
                 }
             };
             PribeNex.Lesehilfe.Geaendert += stufe;
             FormClosed += (s, e) => PribeNex.Lesehilfe.Geaendert -= stufe;
         }
 
-        private void Zeilenabstand()
+        private void RichteKnopfreihenAus()
         {
             int abstand = PribeNex.LesehilfeFenster.Mass(this, 6);
             PribeNex.Knopfstil.Reihe(abstand, _btnAddCodeFragment, _btnEditCodeFragment,
