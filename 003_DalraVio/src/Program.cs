@@ -188,7 +188,7 @@ static class Program
             {
                 using var doc = System.Text.Json.JsonDocument.Parse(File.ReadAllText(configPath));
                 // Only a JSON true enables dark mode; "true" as a string or 1 does not.
-                return doc.RootElement.TryGetProperty("Dunkel", out var d) && d.ValueKind == System.Text.Json.JsonValueKind.True;
+                return doc.RootElement.TryGetProperty("Dunkel", out var dunkel) && dunkel.ValueKind == System.Text.Json.JsonValueKind.True;
             }
         }
         catch { }
@@ -267,8 +267,8 @@ static class Program
         });
 
         // Settings einmalig laden für Services, die Pfade benötigen
-        var containerBuilder = services.BuildServiceProvider();
-        var settingsService = containerBuilder.GetRequiredService<SettingsService>();
+        var tempProvider = services.BuildServiceProvider();
+        var settingsService = tempProvider.GetRequiredService<SettingsService>();
         
         // Erstelle Default-Settings falls nicht vorhanden
         settingsService.EnsureDefaultSettings();
@@ -281,18 +281,18 @@ static class Program
         {
             // Example: settings.json.defekt-20240131-142305; the timestamp keeps earlier damaged
             // copies from being overwritten.
-            string sichtbar = configPath + ".defekt-" + DateTime.Now.ToString("yyyyMMdd-HHmmss");
+            string beiseite = configPath + ".defekt-" + DateTime.Now.ToString("yyyyMMdd-HHmmss");
             try 
             { 
                 // Moving the file aside lets EnsureDefaultSettings write a fresh one instead of
                 // failing again on the damaged copy.
-                File.Move(configPath, sichtbar); 
+                File.Move(configPath, beiseite); 
                 settingsService.EnsureDefaultSettings();
                 settings = settingsService.LoadSettings();
                 
                 // The warning shows only after the new defaults have loaded; if the move fails,
                 // settings stay null and the throw below ends startup.
-                PribeNex.Meldung.Zeige(Loc.T("Program_Msg_SettingsDamaged", sichtbar), Loc.T("Common_Error"), MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                PribeNex.Meldung.Zeige(Loc.T("Program_Msg_SettingsDamaged", beiseite), Loc.T("Common_Error"), MessageBoxButtons.OK, MessageBoxIcon.Warning);
             }
             catch (Exception ex) { ursache = ex; }
         }
@@ -308,8 +308,8 @@ static class Program
         var vaultsPath = Environment.GetEnvironmentVariable("WSM_VAULTSTORE");
         // WSM_VAULTSTORE, when set and not blank, overrides the default vault store location.
         VaultStore vaultStore = string.IsNullOrWhiteSpace(vaultsPath)
-            ? new VaultStore(containerBuilder.GetRequiredService<Microsoft.Extensions.Logging.ILogger<VaultStore>>())
-            : new VaultStore(containerBuilder.GetRequiredService<Microsoft.Extensions.Logging.ILogger<VaultStore>>(), vaultsPath);
+            ? new VaultStore(tempProvider.GetRequiredService<Microsoft.Extensions.Logging.ILogger<VaultStore>>())
+            : new VaultStore(tempProvider.GetRequiredService<Microsoft.Extensions.Logging.ILogger<VaultStore>>(), vaultsPath);
 
         // Der Speicher liegt jetzt für alle Konten gemeinsam; den bisherigen des Kontos übernehmen.
         if (string.IsNullOrWhiteSpace(vaultsPath))
@@ -345,7 +345,7 @@ static class Program
         string localVaultPath = currentVault?.LocalVault ?? settings.LocalVault;
 
         // Ensure directories exist
-        var fileHelper = containerBuilder.GetRequiredService<FileHelper>();
+        var fileHelper = tempProvider.GetRequiredService<FileHelper>();
         // Failure here is tolerated because the local vault may sit on a drive that is not
         // available at startup.
         try
@@ -363,7 +363,7 @@ static class Program
         }
 
         // Temporären Service Provider freigeben
-        containerBuilder.Dispose();
+        tempProvider.Dispose();
 
         // Neu registrieren mit korrekten Pfaden
         services.AddSingleton<LockService>(sp =>
