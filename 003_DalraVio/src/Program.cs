@@ -71,7 +71,7 @@ static class Program
         }
         
         // Either flag, in any letter case, starts the main window hidden in the tray.
-        bool startInTray = args.Any(a => string.Equals(a, "--tray", StringComparison.OrdinalIgnoreCase) ||
+        bool startInTray = args.Any(a => string.Equals(a, AutostartManager.TrayArgument, StringComparison.OrdinalIgnoreCase) ||
                                           string.Equals(a, "--minimized", StringComparison.OrdinalIgnoreCase));
 
         // Dependency Injection Container erstellen
